@@ -1,0 +1,45 @@
+using WelreNex.MikroKasa.ViewModels;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace WelreNex.MikroKasa.Views
+{
+    public partial class AboutWindow : Window
+    {
+        public AboutWindow(AboutWindowViewModel viewModel)
+        {
+            InitializeComponent();
+            DataContext = viewModel;
+        }
+
+        /// <summary>
+        /// Each handler opens the address in the default browser through the shell.
+        /// </summary>
+        private void TextBlockWww_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start("https://www.vendor.example");
+        }
+
+        private void TextBlockDuel_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start("https://www.vendor.example/duel");
+        }
+
+        private void TextBlockStereo_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start("https://www.vendor.example/stereo/");
+        }
+
+        private void TextBlockHelp_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start("https://www.vendor.example/mikrokasa");
+        }
+
+        private void RemoveAccess_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start("https://www.vendor.example/podpora/vzdalena-sprava");
+        }
+    }
+}

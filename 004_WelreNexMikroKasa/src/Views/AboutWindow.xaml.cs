@@ -1,0 +1,46 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using WelreNex.MikroKasa.ViewModels;
+
+namespace WelreNex.MikroKasa.Views
+{
+    /// <summary>
+    /// Interaction logic for AboutWindow.xaml
+    /// </summary>
+    public partial class AboutWindow : Window
+    {
+        public AboutWindow(AboutWindowViewModel viewModel)
+        {
+            InitializeComponent();
+            DataContext = viewModel;
+        }
+
+        private void TextBlockWww_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+           
+            Process.Start(@"https://www.vendor.example");
+        }
+
+        private void TextBlockDuel_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start(@"https://www.vendor.example/duel");
+        }
+
+        private void TextBlockStereo_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start(@"https://www.vendor.example/stereo/");
+        }
+
+        private void TextBlockHelp_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start(@"https://www.vendor.example/mikrokasa");
+        }
+
+        private void RemoveAccess_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            Process.Start(@"https://www.vendor.example/podpora/vzdalena-sprava");
+        }
+    }
+}
