@@ -106,7 +106,7 @@ namespace WelreNex.MikroKasa.PrireTra
                 var attempt = CreateAttempt(PrireTraStep.Complete, draftId, response);
                 if (response.IsSuccess)
                 {
-                    attempt.Result = PrireTraAttemptResult.Success;
+                    attempt.Result = PrireTraAttemptResult.Succeeded;
                     ApplyAttempt(target, attempt);
                     target.IsCompleted = true;
                     target.CompletedAt = attempt.SentAt;
@@ -152,7 +152,7 @@ namespace WelreNex.MikroKasa.PrireTra
                 Log(context, PrireTraLogLevel.Error, String.Format("založení polotovaru: HTTP {0} – {1}", response.StatusCode, attempt.ErrorText));
                 return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", context.Data);
             }
-            attempt.Result = PrireTraAttemptResult.Success;
+            attempt.Result = PrireTraAttemptResult.Succeeded;
             attempt.DraftId = id;
             ApplyAttempt(context.Data, attempt);
             context.Data.DraftId = id;
@@ -172,7 +172,7 @@ namespace WelreNex.MikroKasa.PrireTra
             // timeout, and is always retried.
             if (response.StatusCode == null)
             {
-                attempt.Result = PrireTraAttemptResult.Unavailable;
+                attempt.Result = PrireTraAttemptResult.NetworkFailure;
                 attempt.ErrorText = response.FailureText ?? "prireTra není dostupný.";
                 ApplyAttempt(target, attempt);
                 Log(context, PrireTraLogLevel.Warning, stepText + ": " + attempt.ErrorText);
@@ -189,7 +189,7 @@ namespace WelreNex.MikroKasa.PrireTra
                 Log(context, PrireTraLogLevel.Warning, String.Format("{0}: HTTP {1} – neplatný přístupový klíč", stepText, status));
                 if (context.IsCreated)
                 {
-                    attempt.Result = PrireTraAttemptResult.ActionRequired;
+                    attempt.Result = PrireTraAttemptResult.Unauthorized;
                     attempt.ErrorText = text;
                     ApplyAttempt(target, attempt);
                     return SendResult.ActionRequired(text, target);
@@ -200,7 +200,7 @@ namespace WelreNex.MikroKasa.PrireTra
             // rejection.
             if (status == 408 || status == 429 || status >= 500)
             {
-                attempt.Result = PrireTraAttemptResult.TemporaryError;
+                attempt.Result = PrireTraAttemptResult.ServerError;
                 attempt.ErrorText = String.Format("prireTra je dočasně nedostupný (HTTP {0})", status) + (problemText == null ? "." : ": " + problemText);
                 ApplyAttempt(target, attempt);
                 Log(context, PrireTraLogLevel.Warning, stepText + ": " + attempt.ErrorText);
@@ -208,7 +208,7 @@ namespace WelreNex.MikroKasa.PrireTra
             }
             if (status >= 400)
             {
-                attempt.Result = PrireTraAttemptResult.PermanentError;
+                attempt.Result = PrireTraAttemptResult.Rejected;
                 attempt.ErrorText = String.Format("prireTra účtenku odmítl (HTTP {0})", status) + (problemText == null ? "." : ":" + Environment.NewLine + problemText);
                 ApplyAttempt(target, attempt);
                 Log(context, PrireTraLogLevel.Error, stepText + ": " + attempt.ErrorText);

@@ -70,7 +70,7 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 				throw new ArgumentNullException(nameof(addParameter));
 
 			var conditions = new List<string>();
-			if (field == JournalSearchField.Any || field == JournalSearchField.Eic)
+			if (field == JournalSearchField.All || field == JournalSearchField.Eic)
 			{
 				// Both EIC columns reuse one parameter. Spaces are removed from the stored value
 				// so the space-free pattern matches, e.g. "CZ 123" against "%CZ123%".
@@ -79,10 +79,10 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 				conditions.Add("REPLACE(e.DelegatingEic, ' ', '') LIKE " + compactParameter + " ESCAPE '\\'");
 			}
 
-			if (field == JournalSearchField.Any || field == JournalSearchField.BusinessId)
+			if (field == JournalSearchField.All || field == JournalSearchField.BusinessId)
 				conditions.Add("e.UnitId LIKE " + addParameter(pattern) + " ESCAPE '\\'");
 
-			if (field == JournalSearchField.Any || field == JournalSearchField.CashRegisterId)
+			if (field == JournalSearchField.All || field == JournalSearchField.CashRegisterId)
 				conditions.Add("e.CashRegisterId LIKE " + addParameter(pattern) + " ESCAPE '\\'");
 
 			// Null means this field has no EET column. The caller then leaves the store out of the

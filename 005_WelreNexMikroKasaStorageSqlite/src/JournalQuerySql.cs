@@ -37,7 +37,7 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 
 		static readonly DeliveryStatus[] s_unsentStatuses =
 		{
-			DeliveryStatus.Pending, DeliveryStatus.Sending, DeliveryStatus.Failed
+			DeliveryStatus.Pending, DeliveryStatus.ActionRequired, DeliveryStatus.Failed
 		};
 
 		public static JournalQuerySql ForReceipts(JournalQuery query, IDeliveryDataStore store,
@@ -54,12 +54,12 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 
 			// Matches receipts that have no Delivery row at all for the target. Status filters are
 			// not combined with this branch.
-			if (query.DeliveryFilter == DeliveryFilter.ByDeliveryMethod)
+			if (query.DeliveryFilter == DeliveryFilter.NoDelivery)
 				sql.m_conditions.Add("NOT EXISTS (" + "SELECT 1 FROM Delivery d WHERE d.ReceiptId = r.Id AND d.Target = " + Target() + ")");
 
 			var deliveryConditions = new List<string>();
 			if (query.DeliveryFilter != DeliveryFilter.All &&
-				query.DeliveryFilter != DeliveryFilter.ByDeliveryMethod)
+				query.DeliveryFilter != DeliveryFilter.NoDelivery)
 				deliveryConditions.Add(sql.GetStatusCondition(query.DeliveryFilter, query.OverdueBefore));
 			if (query.DataFilter != null)
 				deliveryConditions.Add(sql.GetDataFilterCondition(query, store));
@@ -97,14 +97,14 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 		}
 
 		/// <summary>
-		/// For Mixed, a receipt matches when no payment has another method, which includes a
+		/// For None, a receipt matches when no payment has another method, which includes a
 		/// receipt with no payment rows. For other methods, at least one payment must use that
 		/// method.
 		/// </summary>
 		string GetPaymentCondition(PaymentMethod method)
 		{
 			string methodSql = Add(SqliteValues.FromEnum(method));
-			return method == PaymentMethod.Mixed
+			return method == PaymentMethod.None
 				? "NOT EXISTS (SELECT 1 FROM ReceiptPayment p WHERE p.ReceiptId = r.Id AND p.Method <> " + methodSql + ")"
 				: "EXISTS (SELECT 1 FROM ReceiptPayment p WHERE p.ReceiptId = r.Id AND p.Method = " + methodSql + ")";
 		}
@@ -172,17 +172,17 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 		{
 			switch (filter)
 			{
-				case DeliveryFilter.Sent:
-					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Sent));
+				case DeliveryFilter.Delivered:
+					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Delivered));
 				case DeliveryFilter.Pending:
 					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Pending));
-				case DeliveryFilter.Sending:
-					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Sending));
+				case DeliveryFilter.ActionRequired:
+					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.ActionRequired));
 				case DeliveryFilter.Failed:
 					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Failed));
-				case DeliveryFilter.CannotBeBuilt:
-					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.CannotBeBuilt));
-				case DeliveryFilter.NotSent:
+				case DeliveryFilter.Dismissed:
+					return "d.Status = " + Add(SqliteValues.FromEnum(DeliveryStatus.Dismissed));
+				case DeliveryFilter.Unsent:
 					return GetUnsentCondition();
 				case DeliveryFilter.Overdue:
 					// Without a cutoff, Overdue matches nothing.

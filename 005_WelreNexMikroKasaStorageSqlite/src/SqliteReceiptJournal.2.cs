@@ -582,8 +582,8 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 				while (reader.Read())
 				{
 					var methodText = SqliteValues.GetText(reader, "Method");
-					// Doklad bez plateb se započítá celou částkou mimo známé způsoby platby.
-					var method = methodText == null ? PaymentMethod.Other : SqliteValues.ToEnum<PaymentMethod>(methodText);
+					// Doklad bez plateb se započítá celou částkou jako bez platby.
+					var method = methodText == null ? PaymentMethod.None : SqliteValues.ToEnum<PaymentMethod>(methodText);
 					var receiptTotal = SqliteValues.ToDecimal(SqliteValues.GetText(reader, "TotalAmount"));
 					var amount = methodText == null ? receiptTotal : SqliteValues.ToDecimal(SqliteValues.GetText(reader, "Amount"));
 					PaymentTotalData total;
