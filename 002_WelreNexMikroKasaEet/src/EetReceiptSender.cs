@@ -83,7 +83,7 @@ namespace WelreNex.MikroKasa.Eet
             {
                 string text = "Údaje účtenky pro EET nejsou platné: " + string.Join(" ", exception.Errors);
                 logger.LogError("Účtenka {Number}: {Message}", snapshot.SerialNumber, text);
-                attemptData.Result = EetAttemptResult.PermanentError;
+                attemptData.Result = EetAttemptResult.InvalidData;
                 attemptData.ErrorText = text;
                 // A validation failure is stored as an attempt on the copy. clearPok is false, so
                 // an earlier Pok is kept.
@@ -180,14 +180,14 @@ namespace WelreNex.MikroKasa.Eet
                     return ConvertRejected(rejected, data, warningText, attemptNumber);
 
                 case EetSendResultNetworkFailure failure:
-                    attempt.Result = EetAttemptResult.TemporaryError;
+                    attempt.Result = EetAttemptResult.NetworkFailure;
                     attempt.ErrorText = DescribeFailure(failure.Cause);
                     ApplyAttempt(data, attempt, false);
                     // Network failures are temporary.
                     return SendResult.TemporaryError("EET není dostupné: " + attempt.ErrorText, data, warningText);
 
                 default:
-                    attempt.Result = EetAttemptResult.TemporaryError;
+                    attempt.Result = EetAttemptResult.NetworkFailure;
                     attempt.ErrorText = "Neznámý výsledek odeslání.";
                     ApplyAttempt(data, attempt, false);
                     return SendResult.TemporaryError(attempt.ErrorText, data, warningText);

@@ -131,7 +131,7 @@ namespace WelreNex.MikroKasa.CommandLine
             return new ReceiptResult(ReceiptResultStatus.Ok, null, JoinWarnings(warnings), subject2.Id, receipt.Id, receipt.Number, receipt.IssuedAt, receipt.TotalAmount, deliveries, found.Count, paymentMethod: receipt.Payments?.FirstOrDefault()?.Method);
         }
 
-        private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.EET)
+        private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.Eet)
         {
             try
             {

@@ -98,7 +98,7 @@ namespace WelreNex.MikroKasa.Model
         /// <param name="paymentNote">Poznámka k platbě.</param>
         /// <exception cref="ArgumentException">Zaokrouhlení u způsobu platby, který ho nedovoluje.</exception>
         public static Receipt Create(Revenue revenue, DateTime issuedAt, bool isRoundAmount,
-                                     string number = null, ReceiptSource source = ReceiptSource.Pos, string externalId = null,
+                                     string number = null, ReceiptSource source = ReceiptSource.Application, string externalId = null,
                                      PaymentMethod paymentMethod = PaymentMethod.Cash, string paymentNote = null)
         {
             if (revenue is null) throw new ArgumentNullException(nameof(revenue));

@@ -24,9 +24,9 @@ namespace WelreNex.MikroKasa.ViewModels
             switch (status)
             {
                 case DeliveryStatus.Pending: return "Čeká na odeslání";
-                case DeliveryStatus.Attention: return "Vyžaduje zásah";
-                case DeliveryStatus.Rejected: return "Odmítnuto";
-                case DeliveryStatus.Sent: return "Odesláno";
+                case DeliveryStatus.ActionRequired: return "Vyžaduje zásah";
+                case DeliveryStatus.Failed: return "Odmítnuto";
+                case DeliveryStatus.Delivered: return "Odesláno";
                 case DeliveryStatus.Dismissed: return "Vyřazeno";
                 default: throw new ArgumentOutOfRangeException(nameof(status), status, null);
             }
@@ -61,9 +61,9 @@ namespace WelreNex.MikroKasa.ViewModels
             switch (result)
             {
                 case EetAttemptResult.Confirmed: return "Potvrzeno";
-                case EetAttemptResult.Accepted: return "Ověřeno";
+                case EetAttemptResult.Verified: return "Ověřeno";
                 case EetAttemptResult.Rejected: return "Odmítnuto";
-                case EetAttemptResult.NetworkFailed: return "Chyba sítě";
+                case EetAttemptResult.NetworkFailure: return "Chyba sítě";
                 default: return "Chybná data";
             }
         }
@@ -75,8 +75,8 @@ namespace WelreNex.MikroKasa.ViewModels
         {
             switch (step)
             {
-                case PrireTraStep.Creation: return "Založení";
-                case PrireTraStep.Completion: return "Dokončení";
+                case PrireTraStep.Create: return "Založení";
+                case PrireTraStep.Complete: return "Dokončení";
                 default: throw new ArgumentOutOfRangeException(nameof(step), step, null);
             }
         }
@@ -88,13 +88,13 @@ namespace WelreNex.MikroKasa.ViewModels
         {
             switch (result)
             {
-                case PrireTraAttemptResult.Accepted: return "Provedeno";
+                case PrireTraAttemptResult.Succeeded: return "Provedeno";
                 case PrireTraAttemptResult.Rejected: return "Odmítnuto";
-                case PrireTraAttemptResult.NotFound: return "Neplatný klíč";
-                case PrireTraAttemptResult.NotAvailable: return "Polotovar nenalezen";
+                case PrireTraAttemptResult.Unauthorized: return "Neplatný klíč";
+                case PrireTraAttemptResult.NotFound: return "Polotovar nenalezen";
                 case PrireTraAttemptResult.ServerError: return "Chyba serveru";
-                case PrireTraAttemptResult.NetworkFailed: return "Chyba sítě";
-                case PrireTraAttemptResult.InvalidData: return "Neplatná odpověď";
+                case PrireTraAttemptResult.NetworkFailure: return "Chyba sítě";
+                case PrireTraAttemptResult.InvalidResponse: return "Neplatná odpověď";
                 default: throw new ArgumentOutOfRangeException(nameof(result), result, null);
             }
         }
@@ -121,13 +121,13 @@ namespace WelreNex.MikroKasa.ViewModels
             {
                 case DeliveryFilter.All: return "Vše";
                 case DeliveryFilter.NoDelivery: return NO_DELIVERY_TEXT;
-                case DeliveryFilter.Sent: return GetStatusText(DeliveryStatus.Sent);
+                case DeliveryFilter.Delivered: return GetStatusText(DeliveryStatus.Delivered);
                 case DeliveryFilter.Unsent: return "Neodeslané";
                 case DeliveryFilter.Pending: return GetStatusText(DeliveryStatus.Pending);
-                case DeliveryFilter.Attention: return GetStatusText(DeliveryStatus.Attention);
-                case DeliveryFilter.Rejected: return GetStatusText(DeliveryStatus.Rejected);
+                case DeliveryFilter.ActionRequired: return GetStatusText(DeliveryStatus.ActionRequired);
+                case DeliveryFilter.Failed: return GetStatusText(DeliveryStatus.Failed);
                 case DeliveryFilter.Dismissed: return GetStatusText(DeliveryStatus.Dismissed);
-                case DeliveryFilter.StalePending: return "Staré neodeslané";
+                case DeliveryFilter.Overdue: return "Staré neodeslané";
                 case DeliveryFilter.WithWarning: return "S varováním";
                 default: throw new ArgumentOutOfRangeException(nameof(filter), filter, null);
             }
@@ -143,10 +143,10 @@ namespace WelreNex.MikroKasa.ViewModels
                 case JournalSearchField.All: return "Vše";
                 case JournalSearchField.Number: return "Číslo";
                 case JournalSearchField.ExternalId: return "Externí Id";
-                case JournalSearchField.Dic: return "DIČ";
+                case JournalSearchField.TaxIdNumber: return "DIČ";
                 case JournalSearchField.Eic: return "EIC";
-                case JournalSearchField.PremisesName: return "Provozovna";
-                case JournalSearchField.RegisterName: return "Pokladna";
+                case JournalSearchField.BusinessId: return "Provozovna";
+                case JournalSearchField.CashRegisterId: return "Pokladna";
                 default: throw new ArgumentOutOfRangeException(nameof(field), field, null);
             }
         }

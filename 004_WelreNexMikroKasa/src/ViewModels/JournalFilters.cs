@@ -102,15 +102,15 @@ namespace WelreNex.MikroKasa.ViewModels
         }
 
         /// <summary>
-        /// Stavy odeslání příslušné schránky; <see cref="DeliveryFilter.Sent"/> se řadí na konec.
+        /// Stavy odeslání příslušné schránky; <see cref="DeliveryFilter.Delivered"/> se řadí na konec.
         /// <see cref="DeliveryFilter.All"/> znamená, že se podle nich nefiltruje.
         /// </summary>
         public static IReadOnlyList<JournalFilterOption<DeliveryFilter>> CreateDeliveryFilters()
         {
-            // OrderBy is stable and false sorts before true. Sent therefore moves to the end while
+            // OrderBy is stable and false sorts before true. Delivered therefore moves to the end while
             // the others keep their value order.
             return ((DeliveryFilter[])Enum.GetValues(typeof(DeliveryFilter)))
-                .OrderBy(filter => filter == DeliveryFilter.Sent)
+                .OrderBy(filter => filter == DeliveryFilter.Delivered)
                 .Select(filter => new JournalFilterOption<DeliveryFilter>(filter, DeliveryTexts.GetFilterText(filter)))
                 .ToList();
         }

@@ -150,7 +150,7 @@ namespace WelreNex.MikroKasa.ViewModels
         /// Math.Round uses round-half-to-even, so a size of 10.5 shows as 10 and 11.5 shows as 12.
         /// </summary>
         public string PrintFontDisplayName => Preferences.PrintFontName + " (velikost " + Math.Round(Preferences.PrintFontSize) + ")";
-        public bool IsPrintEnabled => Preferences.PrintMode != PrintMode.NotPrint;
+        public bool IsPrintEnabled => Preferences.PrintMode != PrintMode.DoNotPrint;
         /// <summary>
         /// A blank subject name gives the bare caption, and otherwise the trimmed name is appended
         /// after a dash.
@@ -315,18 +315,18 @@ namespace WelreNex.MikroKasa.ViewModels
                 string validity = EetCertificateResolver.Describe(state, certificate);
                 // When the certificate cannot be loaded, the thumbprint is shown with the state
                 // text. Otherwise the subject and validity are shown, and a request to pick
-                // another certificate is added unless the state is Signing.
+                // another certificate is added unless the state is Valid.
                 return certificate == null
                     ? "Certifikát s otiskem " + Preferences.EetCertificateThumbprint + " " + validity
                     : "Vydán pro: " + EetCertificateResolver.GetSubjectName(certificate) + Environment.NewLine
-                      + "Platnost: " + Capitalize(validity) + (state == EetCertificateState.Signing ? "" : " – vyberte jiný certifikát.");
+                      + "Platnost: " + Capitalize(validity) + (state == EetCertificateState.Valid ? "" : " – vyberte jiný certifikát.");
             }
         }
         /// <summary>
         /// With no thumbprint there is no problem to flag. Only a selected certificate that is not
-        /// in the Signing state counts.
+        /// in the Valid state counts.
         /// </summary>
-        public bool HasEetCertificateProblem => HasEetCertificate && CheckEetCertificate(out _) != EetCertificateState.Signing;
+        public bool HasEetCertificateProblem => HasEetCertificate && CheckEetCertificate(out _) != EetCertificateState.Valid;
 
         public bool IsTestingEetConnection
         {
@@ -640,7 +640,7 @@ namespace WelreNex.MikroKasa.ViewModels
             catch (Exception)
             {
                 certificate = null;
-                return EetCertificateState.Invalid;
+                return EetCertificateState.NotFound;
             }
         }
 

@@ -91,7 +91,7 @@ namespace WelreNex.MikroKasa.ViewModels
 
         public bool NeedsAttention
         {
-            get { return Status == DeliveryStatus.Blocked || Status == DeliveryStatus.Error; }
+            get { return Status == DeliveryStatus.ActionRequired || Status == DeliveryStatus.Failed; }
         }
 
         public bool CanDismiss
