@@ -291,14 +291,14 @@ namespace WelreNex.MikroKasa.ViewModels
         public static MainWindowLayout GetLayout(double windowWidth)
         {
             // Both comparisons are strict. A width of 1025 gives Landscape, exactly 1024 gives
-            // Portrait, and exactly 970 gives PortraitNarrow.
+            // PortraitWide, and exactly 970 gives PortraitNarrow.
             if (windowWidth > LANDSCAPE_MIN_WIDTH)
             {
                 return MainWindowLayout.Landscape;
             }
             else if (windowWidth > PORTRAIT_WIDE_MIN_WIDTH)
             {
-                return MainWindowLayout.Portrait;
+                return MainWindowLayout.PortraitWide;
             }
             else
             {

@@ -193,13 +193,13 @@ namespace WelreNex.MikroKasa.ViewModels
                 return false;
             }
 
-            // U vratky se poznamka k platbe zada vzdy, u platby kartou podle preferenci;
+            // U vratky se poznamka k platbe zada vzdy, u ukonceni bez zpusobu platby podle preferenci;
             // zruseni dialogu uctenku nevystavi.
             string paymentNote = null;
             bool isRefund = Revenue.IsRefund;
-            // && binds tighter than ||, so this means a refund, or a card payment with the
+            // && binds tighter than ||, so this means a refund, or no payment method with the
             // preference set.
-            if (isRefund || method == PaymentMethod.DebitCard && Preferences.IsNoPaymentNoteEnabled)
+            if (isRefund || method == PaymentMethod.None && Preferences.IsNoPaymentNoteEnabled)
             {
                 paymentNote = m_dialogService.PromptPaymentNote(isRefund);
                 // A null note means the dialog was cancelled.
