@@ -68,9 +68,9 @@ namespace WelreNex.MikroKasa
             // caption), so the arguments are swapped here.
             m_subjectManager = new SubjectManager(AppPaths.SubjectsDirectory, m_appSettingsStore,
                 filePath => new PreferencesPersistor(filePath, (caption, message) => m_dialogService.ShowWarning(message, caption),
-                                                     location:AppPaths.Location),
+                                                     pathLocation:AppPaths.Location),
                 AppPaths.DefaultArchiveDirectory, filePath => new SqliteReceiptJournal(filePath,
-                                                                                       deliveryConnectors:CreateDeliveryDataStores()));
+                                                                                       dataStores:CreateDeliveryDataStores()));
             m_preferencesStore = new ActiveSubjectPreferencesStore(m_subjectManager);
             m_qrCodeService = new QrCodeService(m_appSettingsStore);
             m_windowService = new WpfWindowService(this);
@@ -147,6 +147,8 @@ namespace WelreNex.MikroKasa
         /// </summary>
         static App()
         {
+            // Kódové stránky 852 a 1250 (soubory výsledků, INI, archiv) dává poskytovatel kódových stránek.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             try
             {
                 ProcessEnvironment.EnsureWindowsDirectory();

@@ -22,7 +22,7 @@ namespace EetService
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
                 service.Start();
                 Console.WriteLine("Náhradní služba EET běží na " + service.Url + " (ukončení Ctrl+C).");
-                Console.WriteLine("Nastavte " + "MIKROKASA_EET_URL=" + service.Url);
+                Console.WriteLine("Nastavte MIKROKASA_EET_URL=" + service.Url);
                 stop.Wait();
             }
             return 0;

@@ -74,11 +74,13 @@ namespace WelreNex.EET.Security
         /// <summary>Podepíše tělo obálky <paramref name="envelope"/> (musí mít soap:Header a soap:Body).</summary>
         public static void Sign(XmlDocument envelope, X509Certificate2 certificate)
         {
-            XmlElement header = (XmlElement)envelope.DocumentElement.GetElementsByTagName("Header", SOAP_NS)[0];
-            XmlElement body = (XmlElement)envelope.DocumentElement.GetElementsByTagName("Body", SOAP_NS)[0];
             string bodyId = "Body-" + Guid.NewGuid().ToString("N");
             string tokenId = "X509-" + Guid.NewGuid().ToString("N");
-            body.SetAttribute("Id", WSU_NS, bodyId);
+            ((XmlElement)envelope.DocumentElement.GetElementsByTagName("Body", SOAP_NS)[0]).SetAttribute("Id", WSU_NS, bodyId);
+            // Nodes created in memory carry their namespaces without xmlns attributes, and the
+            // canonical form only sees attributes: the text read back is what the receiver checks.
+            envelope.LoadXml(envelope.OuterXml);
+            XmlElement header = (XmlElement)envelope.DocumentElement.GetElementsByTagName("Header", SOAP_NS)[0];
 
             XmlElement security = envelope.CreateElement("wsse", "Security", WSSE_NS);
             security.SetAttribute("mustUnderstand", SOAP_NS, "1");

@@ -72,7 +72,7 @@ namespace WelreNex.MikroKasa.CommandLine
                 var overdueAge = GetOverdueAge(subject);
                 // Only deliveries to EET are counted. Other targets in the unsent overview are
                 // ignored.
-                foreach (var item in awaiting.Where(o => o.Delivery.Target == DeliveryTarget.EET))
+                foreach (var item in awaiting.Where(o => o.Delivery.Target == DeliveryTarget.Eet))
                 {
                     subjectResult.Add(item.Delivery.Status, IsOverdue(item.Delivery, overdueAge, now), item.IssuedAt);
                 }
@@ -80,7 +80,7 @@ namespace WelreNex.MikroKasa.CommandLine
             }
             // The subject id is filled in only for a single-subject query. With no warnings,
             // JoinWarnings yields an empty string rather than null.
-            return new ReceiptResult(ReceiptResultStatus.UnsentCounts, null, JoinWarnings(warnings), subjects.Count == 1 ? subjects[0].Id : null, unsentCounts: new UnsentSummary(subjectResults));
+            return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), subjects.Count == 1 ? subjects[0].Id : null, unsentSummary: new UnsentSummary(subjectResults));
         }
 
         private ReceiptResult FindStatus(IReadOnlyList<SubjectContext> subjects, string externalId)
@@ -99,11 +99,11 @@ namespace WelreNex.MikroKasa.CommandLine
                 }
             }
             // When no receipt was found and some journal could not be read, the receipt may be in
-            // that journal. The result is therefore OperationFailed rather than NotFound.
+            // that journal. The result is therefore IssueFailed rather than NotFound.
             if (found.Count == 0)
             {
                 return warnings.Count > 0
-                    ? new ReceiptResult(ReceiptResultStatus.OperationFailed, warnings, null, null, null, null, null, null, null, 0)
+                    ? new ReceiptResult(ReceiptResultStatus.IssueFailed, warnings, null, null, null, null, null, null, null, 0)
                     : new ReceiptResult(ReceiptResultStatus.NotFound, null, null, null, null, null, null, null, null, 0);
             }
             // The newest receipt by IssuedAt wins. The sort is stable, so on equal times the first
@@ -128,7 +128,7 @@ namespace WelreNex.MikroKasa.CommandLine
             {
                 warnings.Add($"Stav odeslání účtenky nelze přečíst ze seznamu tržeb subjektu {subject2.Name}: {ex.Message}");
             }
-            return new ReceiptResult(ReceiptResultStatus.Ok, null, JoinWarnings(warnings), subject2.Id, receipt.Id, receipt.Number, receipt.IssuedAt, receipt.TotalAmount, deliveries, found.Count, paymentMethod: receipt.Payments?.FirstOrDefault()?.Method);
+            return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), subject2.Id, receipt.Id, receipt.Number, receipt.IssuedAt, receipt.TotalAmount, deliveries, found.Count, paymentMethod: receipt.Payments?.FirstOrDefault()?.Method);
         }
 
         private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.Eet)

@@ -77,7 +77,7 @@ namespace WelreNex.MikroKasa.CommandLine {
             List<ReceiptRequestItem> itemData = request.Items.ToList();
             if( eetMode && itemData.Count == 0 && eet.Amount.HasValue ) {
                 // EET příkaz bez položek: celá částka tržby jako jedna položka "Evidovaná tržba".
-                itemData.Add( new ReceiptRequestItem( "Parametr /castka", EET_ITEM_NAME, decimal.One, eet.Amount ) );
+                itemData.Add( new ReceiptRequestItem( "Parametr /castka", EET_ITEM_NAME, decimal.One, eet.Amount, null ) );
             }
 
             List<RevenueItem> items = new List<RevenueItem>();
@@ -137,7 +137,7 @@ namespace WelreNex.MikroKasa.CommandLine {
             if( revenue.TotalAmount == decimal.Zero ) {
                 errors.Add( "Celková částka účtenky je nulová – účtenku s nulovou částkou nelze vystavit." );
             } else if( revenue.IsRefund && paymentMethod.HasValue && !PaymentMethodInfo.Get( paymentMethod.Value ).IsRefundAllowed ) {
-                errors.Add( "Parametr /platba:" + paymentMethod.Value + ": Vratku (zápornou celkovou částku " + revenue.TotalAmount.ToString( AppCulture.Czech ) + ") nelze vystavit tímto způsobem platby" + " – použijte " + PaymentMethod.Cash + ", " + PaymentMethod.Card + " nebo " + PaymentMethod.Voucher + "." );
+                errors.Add( "Parametr /platba:" + paymentMethod.Value + ": Vratku (zápornou celkovou částku " + revenue.TotalAmount.ToString( AppCulture.Czech ) + ") nelze vystavit tímto způsobem platby" + " – použijte " + PaymentMethod.Cash + ", " + PaymentMethod.Card + " nebo " + PaymentMethod.None + "." );
             }
         }
 
@@ -259,9 +259,9 @@ namespace WelreNex.MikroKasa.CommandLine {
 
             // DIČ is checked only when it was given.
             AddError( errors, "/dic:", eet.TaxIdNumber == null ? null : PreferenceValidator.TaxIdNumber( eet.TaxIdNumber ) );
-            AddError( errors, "/eic:", PreferenceValidator.Eic( eic, required: true ) );
-            AddError( errors, "/provozovna:", PreferenceValidator.BusinessId( businessId, required: true ) );
-            AddError( errors, "/pokladna:", PreferenceValidator.CashRegisterId( cashRegisterId, required: true ) );
+            AddError( errors, "/eic:", PreferenceValidator.Eic( eic, isEetEnabled: true ) );
+            AddError( errors, "/provozovna:", PreferenceValidator.BusinessId( businessId, isEetEnabled: true ) );
+            AddError( errors, "/pokladna:", PreferenceValidator.CashRegisterId( cashRegisterId, isEetEnabled: true ) );
             AddError( errors, "/cislo:", PreferenceValidator.RevenueNumber( number ) );
             AddError( errors, "/eicpoverujiciho:", PreferenceValidator.DelegatingEic( delegatingEic ) );
 
@@ -279,7 +279,7 @@ namespace WelreNex.MikroKasa.CommandLine {
 
                 // The total is taken from a built receipt, so it is the amount the receipt itself
                 // would show.
-                decimal totalAmount = Receipt.Create( revenue, DateTime.Now, false, null , ReceiptSource.Cashier, null, PaymentMethod.Cash, null ).Totals.TotalAmount;
+                decimal totalAmount = Receipt.Create( revenue, DateTime.Now, false, null , ReceiptSource.CommandLine, null, PaymentMethod.Cash, null ).Totals.TotalAmount;
                 if( eet.Amount.HasValue && totalAmount != eet.Amount.Value ) {
                     errors.Add( "EET (/castka:): Částka " + eet.Amount.Value.ToString( AppCulture.Czech ) + " nesouhlasí s celkovou částkou účtenky " + totalAmount.ToString( AppCulture.Czech ) + "." );
                 }

@@ -127,7 +127,7 @@ namespace WelreNex.MikroKasa.Model
 		{
 			new PaymentMethodInfo(PaymentMethod.Cash, "Hotově", "Hotově", "Uhrazeno hotově", canRound: true,
 				confirmationText: null, shortcutText: "F5", isEnabled: p => p.IsCashPaymentEnabled, refund: new RefundTexts("Vráceno hotově")),
-			new PaymentMethodInfo(PaymentMethod.Qrcode, "QR kódem", "QR kódem", "Uhrazeno QR platbou", canRound: false,
+			new PaymentMethodInfo(PaymentMethod.QrCode, "QR kódem", "QR kódem", "Uhrazeno QR platbou", canRound: false,
 				confirmationText: "Plně uhrazeno QR platbou?", shortcutText: "F6", isEnabled: p => p.IsQrCodePaymentEnabled,
 				refund: new RefundTexts(null, null, "Vratku nelze vystavit QR kódem – QR platba zápornou částku neumí. Použijte Hotově, Kartou (i vrácení převodem na účet) nebo ukončení bez způsobu platby.")),
 			new PaymentMethodInfo(PaymentMethod.Card, "Kartou", "Kartou", "Uhrazeno kartou", canRound: false,

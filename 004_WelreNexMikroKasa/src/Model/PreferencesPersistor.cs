@@ -9,7 +9,7 @@ namespace WelreNex.MikroKasa.Model
     /// </summary>
     public sealed class PreferencesPersistor : IPreferencesStore
     {
-        private const string FILE_NAME = "microKASA.preference";
+        private const string FILE_NAME = "mikroKASA.preference";
 
         private readonly AtomicXmlFile<Preferences> m_file;
 

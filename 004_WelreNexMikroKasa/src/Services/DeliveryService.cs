@@ -884,12 +884,12 @@ namespace WelreNex.MikroKasa.Services
             // Data and Response are replaced only when the result supplies them. Response is
             // replaced only on success, and Warning is never cleared here.
             if (result.Data != null) record.Data = result.Data;
-            record.Response = result.Status == SendStatus.Success ? result.Response : record.Response;
+            record.Response = result.Status == SendStatus.Delivered ? result.Response : record.Response;
             record.LastError = result.ErrorMessage;
             if (result.Warning != null) record.Warning = result.Warning;
             // Always refreshed, which restarts the RetryDelay window.
             record.UpdatedAt = m_clock.Now;
-            if (result.Status != SendStatus.Success) ReportError(GetTargetName(record.Target) + " (" + subject.Name + "): " + result.ErrorMessage);
+            if (result.Status != SendStatus.Delivered) ReportError(GetTargetName(record.Target) + " (" + subject.Name + "): " + result.ErrorMessage);
             try
             {
                 subject.Context.Journal.UpdateDelivery(record);
@@ -936,7 +936,7 @@ namespace WelreNex.MikroKasa.Services
             {
                 case SendStatus.TemporaryError: return DeliveryStatus.Failed;
                 case SendStatus.ActionRequired: return DeliveryStatus.ActionRequired;
-                case SendStatus.Success: return DeliveryStatus.Sent;
+                case SendStatus.Delivered: return DeliveryStatus.Delivered;
                 default: return DeliveryStatus.Pending;
             }
         }

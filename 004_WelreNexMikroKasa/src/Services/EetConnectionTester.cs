@@ -99,8 +99,8 @@ namespace WelreNex.MikroKasa.Services
             // Only the last attempt, the one made by this send, is reported.
             EetAttemptData attempt = responseData?.Attempts.LastOrDefault();
             List<string> lines = new List<string> { "Prostředí: " + environmentName };
-            // Success needs a Sent status. Warnings are listed but do not make the test fail.
-            bool isVerified = result != null && result.Status == SendStatus.Sent;
+            // Success needs a Delivered status. Warnings are listed but do not make the test fail.
+            bool isVerified = result != null && result.Status == SendStatus.Delivered;
             if (isVerified)
             {
                 lines.Add("Spojení s EET je v pořádku – ověřovací zpráva byla zpracována (kód 0). Tržba se neevidovala.");

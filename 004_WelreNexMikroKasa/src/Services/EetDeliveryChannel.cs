@@ -192,14 +192,14 @@ namespace WelreNex.MikroKasa.Services
                 .ToList();
             if (datas.Count == 0) return;
 
-            // The certificate is applied to every EET record selected, not only Blocked ones; only
-            // Blocked records become Ready.
+            // The certificate is applied to every EET record selected, not only ActionRequired ones; only
+            // ActionRequired records become Pending.
             string thumbprint = SelectCertificate(subject, datas[0].Eic, null);
             if (thumbprint == null) return;
             foreach (DeliveryRecord record in records.Where(record => record.Data is EetDeliveryData))
             {
                 ((EetDeliveryData)record.Data).CertificateThumbprint = thumbprint;
-                if (record.Status == DeliveryStatus.Blocked) MarkReady(record);
+                if (record.Status == DeliveryStatus.ActionRequired) MarkReady(record);
             }
         }
 
@@ -308,9 +308,9 @@ namespace WelreNex.MikroKasa.Services
 
         private static void MarkReady(DeliveryRecord record)
         {
-            // Only Blocked records move to Ready, and their last error is cleared.
-            if (record.Status != DeliveryStatus.Blocked) return;
-            record.Status = DeliveryStatus.Ready;
+            // Only ActionRequired records move to Pending, and their last error is cleared.
+            if (record.Status != DeliveryStatus.ActionRequired) return;
+            record.Status = DeliveryStatus.Pending;
             record.LastError = null;
         }
 

@@ -175,6 +175,11 @@ namespace WelreNex.MikroKasa.Services
         /// </summary>
         private NamedPipeServerStream CreateServerStream()
         {
+            // Práva ACL má roura jen ve Windows; jinde (Unix domain socket) je roura bez nich.
+            if (!OperatingSystem.IsWindows())
+                return new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                                                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
             var security = new PipeSecurity();
             using (var identity = WindowsIdentity.GetCurrent())
             {
@@ -188,7 +193,7 @@ namespace WelreNex.MikroKasa.Services
 
             // Several instances are allowed, so a new listening instance can exist while earlier
             // connections are still being handled.
-            return new NamedPipeServerStream(m_pipeName,
+            return NamedPipeServerStreamAcl.Create(m_pipeName,
                                              PipeDirection.InOut,
                                              NamedPipeServerStream.MaxAllowedServerInstances,
                                              PipeTransmissionMode.Byte,

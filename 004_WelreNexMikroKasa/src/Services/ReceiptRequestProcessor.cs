@@ -157,7 +157,7 @@ namespace WelreNex.MikroKasa.Services
          var options = new IssueOptions
          {
             PrintMode = request.Request.PrintMode,
-            PaymentMethod = request.Request.PaymentMethod ?? PaymentMethod.Validated,
+            PaymentMethod = request.Request.PaymentMethod ?? PaymentMethod.Cash,
             ReceiptNumber = request.ReceiptNumber,
             IssuedAt = request.IssuedAt,
             IsRoundAmount = request.IsRoundAmount,

@@ -147,14 +147,14 @@ namespace WelreNex.MikroKasa.Services
 
         public void OpenUrl(string url)
         {
-            // Process.Start with a URL or folder path hands it to the Windows shell, which opens
-            // it with the default handler.
-            Process.Start(url);
+            // UseShellExecute hands the URL or folder path to the Windows shell, which opens it
+            // with the default handler.
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         public void OpenFolder(string path)
         {
-            Process.Start(path);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
     }
 }

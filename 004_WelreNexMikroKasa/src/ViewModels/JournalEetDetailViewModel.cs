@@ -22,9 +22,9 @@ namespace WelreNex.MikroKasa.ViewModels
 
             // Any data type other than EetDeliveryData is treated the same as missing data.
             var data = delivery.Data as EetDeliveryData;
-            // Any status other than Sent counts as an error. LastError is shown only in that case,
+            // Any status other than Delivered counts as an error. LastError is shown only in that case,
             // and only when the data carries no error text of its own.
-            var hasError = delivery.Status != DeliveryStatus.Sent;
+            var hasError = delivery.Status != DeliveryStatus.Delivered;
             // HasData must be taken before the fallback below. After that line, data is never
             // null.
             this.HasData = data != null;

@@ -24,9 +24,9 @@ namespace WelreNex.MikroKasa.ViewModels
             PrireTraDeliveryData data =
                 (delivery.Data as PrireTraDeliveryData) ?? new PrireTraDeliveryData();
 
-            // Once the delivery is Done, a LastError left over from earlier failed attempts is no
+            // Once the delivery is Delivered, a LastError left over from earlier failed attempts is no
             // longer shown. data.ErrorText still takes precedence whenever it is set.
-            bool hideLastError = delivery.Status == DeliveryStatus.Done;
+            bool hideLastError = delivery.Status == DeliveryStatus.Delivered;
 
             var fields = new List<JournalDetailField>();
             fields.Add(new JournalDetailField("Stav", DeliveryTexts.GetStatusText(delivery.Status)));

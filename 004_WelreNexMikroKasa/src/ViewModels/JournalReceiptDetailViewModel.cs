@@ -210,9 +210,9 @@ namespace WelreNex.MikroKasa.ViewModels
             {
                 case VatRateCode.Basic:
                     return "Základní";
-                case VatRateCode.Reduced1:
+                case VatRateCode.Reduced:
                     return "Snížená";
-                // Any code other than Basic or Reduced1 is labelled "Nulová".
+                // Any code other than Basic or Reduced is labelled "Nulová".
                 default:
                     return "Nulová";
             }

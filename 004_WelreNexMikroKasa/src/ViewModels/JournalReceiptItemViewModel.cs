@@ -156,10 +156,10 @@ namespace WelreNex.MikroKasa.ViewModels
         public bool CanRestore => Deliveries.Any(d => DeliveryService.CanRestore(d.Status));
 
         /// <summary>
-        /// Only Failed and Dead need attention. Deliveries still pending do not.
+        /// Only Failed and ActionRequired need attention. Deliveries still pending do not.
         /// </summary>
         public bool NeedsAttention => Deliveries.Any(d =>
-            d.Status == Contracts.DeliveryStatus.Failed || d.Status == Contracts.DeliveryStatus.Dead);
+            d.Status == Contracts.DeliveryStatus.Failed || d.Status == Contracts.DeliveryStatus.ActionRequired);
 
         public bool IsOverdue => IsEetOverdue || IsPrireTraOverdue;
 
@@ -213,9 +213,9 @@ namespace WelreNex.MikroKasa.ViewModels
                 return string.Empty;
             }
 
-            // LastError is ignored once the delivery is Done, so an error from an earlier attempt
+            // LastError is ignored once the delivery is Delivered, so an error from an earlier attempt
             // is not shown. The warning is shown in every status.
-            string error = delivery.Status == Contracts.DeliveryStatus.Done ? null : delivery.LastError;
+            string error = delivery.Status == Contracts.DeliveryStatus.Delivered ? null : delivery.LastError;
             string warning = string.IsNullOrEmpty(delivery.Warning) ? null : "Varování: " + delivery.Warning;
             // The result is the error, the warning, both joined by one space, or an empty string.
             return error == null ? warning ?? string.Empty : warning == null ? error : error + " " + warning;
@@ -223,14 +223,14 @@ namespace WelreNex.MikroKasa.ViewModels
 
         private static bool IsUnsentDelivery(Contracts.DeliveryRecord delivery)
         {
-            // Done and Abandoned count as resolved. A missing delivery is never unsent.
+            // Delivered and Dismissed count as resolved. A missing delivery is never unsent.
             return delivery != null
-                   && delivery.Status != Contracts.DeliveryStatus.Done
-                   && delivery.Status != Contracts.DeliveryStatus.Abandoned;
+                   && delivery.Status != Contracts.DeliveryStatus.Delivered
+                   && delivery.Status != Contracts.DeliveryStatus.Dismissed;
         }
 
         /// <summary>
-        /// Nevyřešené doručení (ne Done, ne Abandoned) založené nejpozději k hranici zadané pro jeho cíl.
+        /// Nevyřešené doručení (ne Delivered, ne Dismissed) založené nejpozději k hranici zadané pro jeho cíl.
         /// </summary>
         private static bool IsOverdueDelivery(Contracts.DeliveryRecord delivery, IReadOnlyDictionary<Contracts.DeliveryTarget, DateTime> overdueBefore)
         {

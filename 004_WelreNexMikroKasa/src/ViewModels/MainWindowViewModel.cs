@@ -334,7 +334,7 @@ namespace WelreNex.MikroKasa.ViewModels
             {
                 RevenueItemEdit.RevenueNumber = number;
                 RefreshCashRegisterState();
-            }, appContext.DeliveryService);
+            }, appContext.DeliveryService, appContext.QrCodeService);
             AddItemCommand = new RelayCommand(() => RevenueItemEdit.AddRevenueItem());
             OpenPreferencesCommand = new RelayCommand(OpenPreferences);
             OpenAboutCommand = new RelayCommand(() => m_appContext.WindowService.ShowAbout());

@@ -856,7 +856,7 @@ namespace WelreNex.MikroKasa.ViewModels
             }
 
             PrintResult printResult = m_printer.Print(receiptText, preferences, target);
-            if (printResult.Status != PrintStatus.Success)
+            if (printResult.Status != PrintStatus.Printed)
             {
                 m_dialogService.ShowError(printResult.Message, "Chyba tisku");
                 return;

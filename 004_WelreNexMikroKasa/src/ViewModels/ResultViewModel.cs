@@ -19,6 +19,7 @@ namespace WelreNex.MikroKasa.ViewModels
         private readonly ISubjectManager m_subjectManager;
         private readonly IDialogService m_dialogService;
         private readonly IDeliveryService m_deliveryService;
+        private readonly IQrCodeService m_qrCodeService;
         private const string ADD_EDITED_ITEM_CAPTION = "Přidat položku";
         private readonly IEditedItemSource m_editedItem;
         private readonly Action<string> m_updateRevenueNumber;
@@ -34,7 +35,8 @@ namespace WelreNex.MikroKasa.ViewModels
         /// <param name="editedItem">Rozpracovana polozka a jeji pridani na uctenku.</param>
         /// <param name="updateRevenueNumber">Akce zobrazujici cislo uctenky po jejim vystaveni.</param>
         /// <param name="deliveryService">Sluzba doruceni uctenky nebo <c>null</c>.</param>
-        public ResultViewModel(Model.Revenue revenue, IReceiptService receiptService, ISubjectManager subjectManager, IDialogService dialogService, IEditedItemSource editedItem, Action<string> updateRevenueNumber, IDeliveryService deliveryService = null)
+        /// <param name="qrCodeService">Okno s kodem QR Platby nebo <c>null</c>.</param>
+        public ResultViewModel(Model.Revenue revenue, IReceiptService receiptService, ISubjectManager subjectManager, IDialogService dialogService, IEditedItemSource editedItem, Action<string> updateRevenueNumber, IDeliveryService deliveryService = null, IQrCodeService qrCodeService = null)
         {
             Revenue = revenue ?? throw new ArgumentNullException(nameof(revenue));
             m_receiptService = receiptService ?? throw new ArgumentNullException(nameof(receiptService));
@@ -43,6 +45,7 @@ namespace WelreNex.MikroKasa.ViewModels
             m_editedItem = editedItem ?? throw new ArgumentNullException(nameof(editedItem));
             m_updateRevenueNumber = updateRevenueNumber ?? throw new ArgumentNullException(nameof(updateRevenueNumber));
             m_deliveryService = deliveryService;
+            m_qrCodeService = qrCodeService;
 
             DeleteItemCommand = new RelayCommand(DeleteItem);
             // PayCommand expects a PaymentMethod parameter; CanExecute refuses other parameter
@@ -206,6 +209,12 @@ namespace WelreNex.MikroKasa.ViewModels
                 if (paymentNote == null) return false;
             }
 
+            // Kartou a QR kodem (a vratku kartou) obsluha potvrdi, ze je zaplaceno; zruseni uctenku nevystavi.
+            if (PaymentMethodInfo.Get(method).GetConfirmationText(isRefund) != null && !ConfirmPayment(method))
+            {
+                return false;
+            }
+
             var options = new IssueOptions { PaymentMethod = method, PaymentNote = paymentNote };
             var result = m_receiptService.Issue(m_subjectManager.ActiveContext, Revenue, options);
             switch (result.Status)
@@ -223,6 +232,38 @@ namespace WelreNex.MikroKasa.ViewModels
             }
             // Statuses other than Issued and Failed reach here with no dialog.
             return false;
+        }
+
+        /// <summary>
+        /// Potvrzeni platby v dialogu; u QR Platby s kodem v dialogu, nebo v samostatnem okne podle preferenci.
+        /// </summary>
+        private bool ConfirmPayment(PaymentMethod method)
+        {
+            decimal amount = Revenue.TotalAmount;
+            if (method != PaymentMethod.QrCode || m_qrCodeService == null)
+            {
+                return m_dialogService.ConfirmPayment(method, amount);
+            }
+
+            Preferences preferences = Preferences;
+            // The receipt takes the revenue's number, so the variable symbol is that number's digits.
+            var payment = new SpaydModel
+            {
+                Iban = preferences.QrCodeIban,
+                Swift = preferences.QrCodeSwift,
+                TotalPrice = amount,
+                VariableSymbol = Revenue.RevenueNumber,
+                SpecificSymbol = preferences.QrCodeSpecificSymbol,
+                Name = preferences.QrCodeName
+            };
+            string message = preferences.QrCodeMessage;
+            if (preferences.QrCodeDisplay == QrCodeDisplay.Window)
+            {
+                m_qrCodeService.Show(payment, message);
+                return m_dialogService.ConfirmPayment(method, amount);
+            }
+            var qrCode = new QrCodePaymentDisplay(SpaydBuilder.Build(payment, message), () => m_qrCodeService.Show(payment, message));
+            return m_dialogService.ConfirmPayment(method, amount, qrCode);
         }
 
         /// <summary>
