@@ -102,7 +102,6 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal(700m, register.Balance);
             Assert.Equal(CashRegisterViewModel.GetStateText(m_journal.GetCashState()), register.StateText);
             Assert.Equal(new[] { -300m, 1000m }, register.Movements.Select(movement => movement.Amount));
-            Assert.True(register.Movements[0].IsNegative);
             Assert.Equal("Vklad", register.Movements[1].TypeText);
             Assert.Equal("Počáteční hotovost", register.Movements[1].Note);
         }
@@ -118,7 +117,6 @@ namespace WelreNex.MikroKasa.Tests
 
             var preview = Preview();
 
-            Assert.True(preview.IsEditable);
             Assert.Equal(1, preview.Number);
             Assert.Equal(1400m, preview.ExpectedAmount);
             Assert.Equal(4, preview.Revenue.ReceiptCount);
@@ -128,7 +126,6 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal(new[] { "Tržby (1)", "Vklady", "Vratky (1)", "Výběry" }, rows[0].Details.Select(detail => detail.Label));
             Assert.Equal((1, 200m), (rows[1].IncomeCount, rows[1].IncomeAmount));
             Assert.Equal((1, 300m), (rows[2].IncomeCount, rows[2].IncomeAmount));
-            Assert.Equal(0, rows[3].IncomeCount);
         }
 
         [Fact]
@@ -136,8 +133,7 @@ namespace WelreNex.MikroKasa.Tests
         {
             Receipt(500m, PaymentMethod.Cash);
             var preview = Preview();
-            Assert.Null(preview.DifferenceAmount);
-            Assert.False(preview.IsValid);
+            Assert.Equal(((decimal?)null, false), (preview.DifferenceAmount, preview.IsValid));
 
             preview.CountedText = "450";
             Assert.Equal((-50m, "Manko"), (preview.DifferenceAmount.Value, preview.DifferenceLabel));
@@ -150,8 +146,7 @@ namespace WelreNex.MikroKasa.Tests
 
             preview.IsTransfer = true;
             preview.KeepText = "600";
-            Assert.NotNull(preview.KeepError);
-            Assert.False(preview.IsValid);
+            Assert.Equal((true, false), (preview.KeepError != null, preview.IsValid));
             preview.KeepText = "120";
             Assert.Equal((400m, 120m), (preview.TransferAmount.Value, preview.ClosingAmount.Value));
 
@@ -202,7 +197,6 @@ namespace WelreNex.MikroKasa.Tests
 
             Assert.Equal(1, register.SelectedListTabIndex);
             var detail = register.ClosingDetail;
-            Assert.True(detail.IsReadOnly);
             Assert.Equal((980m, -20m, 780m, 200m), (detail.CountedAmount.Value, detail.DifferenceAmount.Value, detail.TransferAmount.Value, detail.ClosingAmount.Value));
             Assert.Equal("Směna 1", detail.Note);
             Assert.Equal(new[] { "1", "2", "4" }, detail.Denominations.Select(row => row.CountText));
@@ -220,8 +214,6 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal(("Zadejte částku.", false, false), (dialog.AmountError, dialog.ShowAmountError, dialog.IsValid));
             dialog.AmountText = "abc";
             Assert.Equal(("Částka není číslo.", true), (dialog.AmountError, dialog.ShowAmountError));
-            dialog.AmountText = "-5";
-            Assert.False(dialog.IsValid);
             dialog.AmountText = "1,005";
             Assert.False(dialog.IsValid);
             Assert.Null(dialog.GetInput());

@@ -39,6 +39,9 @@ namespace WelreNex.MikroKasa.Tests
         private readonly List<string> m_messages = new List<string>();
         private readonly List<bool> m_notePrompts = new List<bool>();
         private string m_note;
+        private bool m_confirm;
+        private readonly List<object> m_confirmed = new List<object>();
+        private readonly List<string> m_qrShown = new List<string>();
         private string m_nextNumber;
 
         public MainTests()
@@ -54,6 +57,7 @@ namespace WelreNex.MikroKasa.Tests
             preferences.IsNoPaymentEnabled = true;
             preferences.IsCashRoundAmount = false;
             preferences.PrintMode = PrintMode.DoNotPrint;
+            preferences.QrCodeIban = "CZ6508000000192000145399";
         }
 
         public void Dispose()
@@ -71,11 +75,13 @@ namespace WelreNex.MikroKasa.Tests
             var dialogs = MainFake<IDialogService>.Create((name, args) =>
             {
                 if (name == "PromptPaymentNote") { m_notePrompts.Add((bool)args[0]); return m_note; }
+                if (name == "ConfirmPayment") { m_confirmed.Add(args[2] is QrCodePaymentDisplay qr ? qr : args[0]); return m_confirm; }
                 if (name.StartsWith("Show")) m_messages.Add((string)args[0]);
                 return null;
             });
             var edited = MainFake<IEditedItemSource>.Create((name, args) => null);
-            return new ResultViewModel(revenue, service, subjects, dialogs, edited, number => m_nextNumber = number);
+            var qrCodes = MainFake<IQrCodeService>.Create((name, args) => { if (name == "Show") m_qrShown.Add(((SpaydModel)args[0]).VariableSymbol); return null; });
+            return new ResultViewModel(revenue, service, subjects, dialogs, edited, number => m_nextNumber = number, null, qrCodes);
         }
 
         private List<ReceiptData> Saved()
@@ -131,14 +137,21 @@ namespace WelreNex.MikroKasa.Tests
             m_subject.PreferencesStore.Current.IsNoPaymentNoteEnabled = true;
             Assert.False(view.Pay(PaymentMethod.None));
             Assert.Empty(Saved());
-            // Ending without a payment method asks for the note (preference); a card payment does not.
+            // Ending without a payment method asks for the note (preference) and needs no confirmation.
             m_note = "Na fakturu";
             Assert.True(view.Pay(PaymentMethod.None));
+            Assert.Empty(m_confirmed);
+            // A QR payment asks no note; its code (number digits as the variable symbol) goes to the dialog,
+            // which may move it to the window; a declined payment issues nothing.
             revenue.Add(new RevenueItem("Zboží", 1, 10m, VatRate.Basic));
-            Assert.True(view.Pay(PaymentMethod.Card));
+            Assert.False(view.Pay(PaymentMethod.QrCode));
+            var qrCode = Assert.IsType<QrCodePaymentDisplay>(m_confirmed.Single());
+            Assert.StartsWith("SPD*1.0*ACC:CZ6508000000192000145399*AM:10.00*CC:CZK*", qrCode.Code);
+            qrCode.MoveToWindow();
+            Assert.Equal(new[] { revenue.RevenueNumber }, m_qrShown);
             Assert.Equal(new[] { true, false, false }, m_notePrompts);
-            Assert.Equal(new[] { "None:Na fakturu", "Card:" },
-                Saved().OrderBy(receipt => receipt.Payments[0].Method == PaymentMethod.Card).Select(receipt => receipt.Payments[0].Method + ":" + receipt.Payments[0].Note));
+            ReceiptData saved = Saved().Single();
+            Assert.Equal((PaymentMethod.None, "Na fakturu"), (saved.Payments[0].Method, saved.Payments[0].Note));
         }
 
         [Fact]

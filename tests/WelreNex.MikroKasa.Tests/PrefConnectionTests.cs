@@ -15,7 +15,7 @@ using Xunit;
 namespace WelreNex.MikroKasa.Tests
 {
     /// <summary>Ověření spojení z okna Nastavení proti náhradním službám na 127.0.0.1.</summary>
-    [Collection("MIKROKASA_EET_URL")]
+    [Collection("StandIns")]
     public sealed class PrefConnectionTests
     {
         [Fact]
