@@ -123,8 +123,8 @@ namespace WelreNex.MikroKasa.Tests
 
             var processor = new DeliveryQueryProcessor(m_subjects, offline, m_clock);
             ReceiptResult status = processor.Process(DeliveryQueryValidator.Validate(
-                ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/dotaz:stav", "/id:POS-7", "/subjekt:Obchod", "/vystup:" + Path.Combine(m_dir, "stav.ini") })), m_subjects));
-            Assert.Equal(ReceiptResultStatus.Queried, status.Status);
+                ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/dotaz:stav", "/id:POS-7", "/subjekt:" + m_subject.Id, "/vystup:stav.ini" }), m_dir), m_subjects));
+            Assert.True(status.Status == ReceiptResultStatus.Queried, string.Join("; ", status.Errors));
             Assert.Equal("7", status.Number);
             Assert.Contains("[PrireTra]", ReceiptResultWriter.ToIni(status), StringComparison.OrdinalIgnoreCase);
 
@@ -132,7 +132,7 @@ namespace WelreNex.MikroKasa.Tests
             online.SendAllAsync().Wait(TimeSpan.FromSeconds(20));
             Assert.Equal(DeliveryStatus.Delivered, m_subject.Journal.GetDeliveries(result.Receipt.Id).Single().Status);
             ReceiptResult missing = processor.Process(DeliveryQueryValidator.Validate(
-                ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/dotaz:stav", "/id:NIC", "/subjekt:Obchod", "/vystup:" + Path.Combine(m_dir, "stav.ini") })), m_subjects));
+                ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/dotaz:stav", "/id:NIC", "/subjekt:" + m_subject.Id, "/vystup:stav.ini" }), m_dir), m_subjects));
             Assert.Equal(ReceiptResult.EXIT_CODE_NOT_FOUND, missing.ExitCode);
         }
 
@@ -149,19 +149,19 @@ namespace WelreNex.MikroKasa.Tests
         public void CommandLine_ReadsItemsFromIniAndParameters_AndReportsBadValues()
         {
             string ini = Path.Combine(m_dir, "uctenka.ini");
-            File.WriteAllText(ini, "[Uctenka]\r\nKodovani=Windows1250\r\nSubjekt=Obchod\r\nRezim=Tichy\r\n[Polozka2]\r\nNazev=Čaj\r\nCena=25,50\r\nSazba=Reduced\r\n[Polozka1]\r\nNazev=Káva\r\nMnozstvi=2\r\nCena=30\r\n",
+            File.WriteAllText(ini, "[Uctenka]\r\nKodovani=Windows1250\r\nSubjekt=" + m_subject.Id + "\r\nRezim=Tichy\r\n[Polozka2]\r\nNazev=Čaj\r\nCena=25,50\r\nSazba=Reduced\r\n[Polozka1]\r\nNazev=Káva\r\nMnozstvi=2\r\nCena=30\r\n",
                 Encoding.GetEncoding(1250));
-            ReceiptRequestValidation fromIni = ReceiptRequestValidator.Validate(ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { ini })), m_subjects);
+            ReceiptRequestValidation fromIni = ReceiptRequestValidator.Validate(ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "uctenka.ini" }), m_dir), m_subjects);
             Assert.True(fromIni.IsValid, string.Join("; ", fromIni.Errors));
             Assert.Equal(new[] { "Káva", "Čaj" }, fromIni.Items.Select(i => i.Name));
-            Assert.Equal(85m, fromIni.Items.Sum(i => i.Total));
+            Assert.Equal(85.50m, fromIni.Items.Sum(i => i.Total));
 
             ReceiptRequestValidation fromArgs = ReceiptRequestValidator.Validate(ReceiptRequestReader.Read(CommandLineParser.Parse(
-                new[] { "/subjekt:Obchod", "/rezim:tichy", "/nazev:Pivo", "/cena:45" })), m_subjects);
+                new[] { "/subjekt:" + m_subject.Id, "/rezim:tichy", "/nazev:Pivo", "/cena:45" })), m_subjects);
             Assert.True(fromArgs.IsValid, string.Join("; ", fromArgs.Errors));
             Assert.Equal(VatRate.Basic, Assert.Single(fromArgs.Items).VatRate);
 
-            ReceiptRequestReadResult bad = ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/subjekt:Obchod", "/cena:abc", "/sazba:X", "/neznamy:1" }));
+            ReceiptRequestReadResult bad = ReceiptRequestReader.Read(CommandLineParser.Parse(new[] { "/subjekt:" + m_subject.Id, "/cena:abc", "/sazba:X", "/neznamy:1" }));
             ReceiptRequestValidation invalid = ReceiptRequestValidator.Validate(bad, m_subjects);
             Assert.False(invalid.IsValid);
             Assert.Contains(invalid.Errors, e => e.Contains("/cena") && e.Contains("abc"));
@@ -198,6 +198,7 @@ namespace WelreNex.MikroKasa.Tests
             var store = new PreferencesPersistor(path);
             store.Current.ReceiptNumberPrefix = "A-";
             store.Current.ReceiptNumberNumber = 41;
+            store.Current.ReceiptNumberPostfix = "";
             store.Save();
             Assert.Equal("A-41", new PreferencesPersistor(path).Current.DisplayReceiptNumber);
 

@@ -11,12 +11,6 @@ namespace WelreNex.MikroKasa.Extensions
     /// </summary>
     public static class ValueExtensions
     {
-        static ValueExtensions()
-        {
-            // Code pages 852 and 1250 come from the code pages provider.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
-
         /// <summary>Procento bez zbytečných desetinných míst: 21 → "21", 10,5 → "10,5".</summary>
         public static string ToPercentString(this decimal percent)
         {
@@ -42,6 +36,7 @@ namespace WelreNex.MikroKasa.Extensions
             }
         }
 
+        /// <summary>Kódování souboru; 852 a 1250 dává poskytovatel kódových stránek registrovaný při startu (App).</summary>
         public static Encoding ToEncoding(this FileEncoding encoding)
         {
             switch (encoding)

@@ -934,7 +934,7 @@ namespace WelreNex.MikroKasa.Services
         {
             switch (status)
             {
-                case SendStatus.TemporaryError: return DeliveryStatus.Failed;
+                case SendStatus.PermanentError: return DeliveryStatus.Failed;
                 case SendStatus.ActionRequired: return DeliveryStatus.ActionRequired;
                 case SendStatus.Delivered: return DeliveryStatus.Delivered;
                 default: return DeliveryStatus.Pending;
