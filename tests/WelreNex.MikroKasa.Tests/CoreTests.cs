@@ -23,8 +23,6 @@ namespace WelreNex.MikroKasa.Tests
 
         public CoreTests()
         {
-            // As App does at start: code pages 852 and 1250.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Directory.CreateDirectory(m_dir);
             m_subjects = new SubjectManager(Path.Combine(m_dir, "Subjekty"), new AppSettingsPersistor(Path.Combine(m_dir, "app.settings")),
                 path => new PreferencesPersistor(path), Path.Combine(m_dir, "Archiv"),
