@@ -45,7 +45,9 @@ namespace WelreNex.MikroKasa.Tests
                                             Path.Combine(m_dir, "Archiv"), path => new SqliteReceiptJournal(path));
             m_subjects.ActivateStartupSubject();
             IClock clock = new SystemClock();
-            m_delivery = new DeliveryService(m_subjects, clock, new DeliveryChannel[0]);
+            // EET that cannot be reached: every issued receipt stays unsent (Pending).
+            IReceiptSender offline = AppFake<IReceiptSender>.Create((name, args) => name == "get_Target" ? DeliveryTarget.Eet : SendResult.TemporaryError("offline"));
+            m_delivery = new DeliveryService(m_subjects, clock, new[] { new DeliveryChannel(offline, p => true, p => null) });
             IDialogService dialogs = AppFake<IDialogService>.Create((name, args) =>
             {
                 if (name == "ShowError") m_errors.Add((string)args[0]);
@@ -117,6 +119,12 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal(saved.Id, found.ReceiptId);
             Assert.Equal(1, found.MatchCount);
             Assert.Contains("Stav=Zjisteno", File.ReadAllText(Out("stav.ini")));
+            Assert.Contains("[EET]\r\nStav=Pending", File.ReadAllText(Out("stav.ini")));
+
+            Assert.Equal(0, RunQuery("/dotaz:neodeslane", "/vystup:" + Out("neodeslane.ini")).ExitCode);
+            string unsent = File.ReadAllText(Out("neodeslane.ini"));
+            Assert.Contains("Neodeslano=1\r\nKVyreseni=0\r\nCeka=1", unsent);
+            Assert.Contains("[Subjekt1]\r\nId=" + m_subjects.ActiveSubjectId, unsent);
 
             ReceiptResult missing = RunQuery("/dotaz:stav", "/id:obj-43", "/vystup:" + Out("stav2.ini"));
             Assert.Equal(ReceiptResultStatus.NotFound, missing.Status);

@@ -117,7 +117,8 @@ namespace WelreNex.MikroKasa.Tests
             IssueResult result = new ReceiptService(new FileTemplateProvider(), null, null, null, offline, m_clock)
                 .Issue(m_subject, revenue, new IssueOptions { ExternalId = "POS-7", Source = ReceiptSource.CommandLine });
             result.WaitForDelivery(TimeSpan.FromSeconds(20));
-            Assert.NotEqual(DeliveryStatus.Delivered, m_subject.Journal.GetDeliveries(result.Receipt.Id).Single().Status);
+            // A temporary error (no server) leaves the delivery Pending for the retry.
+            Assert.Equal(DeliveryStatus.Pending, m_subject.Journal.GetDeliveries(result.Receipt.Id).Single().Status);
 
             var processor = new DeliveryQueryProcessor(m_subjects, offline, m_clock);
             ReceiptResult status = processor.Process(DeliveryQueryValidator.Validate(
@@ -204,6 +205,8 @@ namespace WelreNex.MikroKasa.Tests
             Assert.NotNull(PreferenceValidator.Eic("", true));
             Assert.NotNull(PreferenceValidator.Iban("CZ00 1234", true));
             Assert.Null(PreferenceValidator.Iban("", false));
+            Assert.Null(PreferenceValidator.Swift("KOMBCZPPXXX", true));
+            Assert.NotNull(PreferenceValidator.Swift("KOMBCZPP1", true));
             Assert.NotNull(PreferenceValidator.PaymentMethods(new Preferences { IsCashPaymentEnabled = false, IsQrCodePaymentEnabled = false, IsCardPaymentEnabled = false, IsNoPaymentEnabled = false }));
         }
 

@@ -243,7 +243,8 @@ namespace WelreNex.MikroKasa.Model
         public static string Swift(string swiftCode, bool isQrCodeEnabled)
         {
             // Nothing is checked with the QR code off or an empty value. Otherwise the code needs
-            // 8 to 11 upper-case characters: 6 letters, 2 letters or digits, then up to 3 digits.
+            // 8 or 11 upper-case characters: 6 letters, 2 letters or digits, then an optional
+            // 3-character branch code of letters or digits (e.g. "XXX").
             // Lower case fails because no normalization is done here.
             if (!isQrCodeEnabled || string.IsNullOrEmpty(swiftCode)) return null;
 
@@ -433,7 +434,7 @@ namespace WelreNex.MikroKasa.Model
 
         private static readonly Regex s_revenueNumberRegex = new Regex("^[0-9a-zA-Z\\.,:;/#\\-_ ]{1,25}$", RegexOptions.Compiled);
 
-        private static readonly Regex s_swiftRegex = new Regex("^[A-Z]{4}[A-Z]{2}[A-Z0-9]{2}[0-9]{0,3}$", RegexOptions.Compiled);
+        private static readonly Regex s_swiftRegex = new Regex("^[A-Z]{4}[A-Z]{2}[A-Z0-9]{2}([A-Z0-9]{3})?$", RegexOptions.Compiled);
 
         private static readonly Regex s_ibanRegex = new Regex("^[A-Z]{2}[0-9]{2}[A-Z0-9]{11,30}$", RegexOptions.Compiled);
 
