@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using WelreNex.MikroKasa.CommandLine;
 using WelreNex.MikroKasa.Contracts;
@@ -13,21 +12,6 @@ using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
 {
-    /// <summary>Interface fake for the app tests: properties from a map, other calls recorded.</summary>
-    public class AppFake<T> : DispatchProxy
-    {
-        private Func<string, object[], object> m_handler;
-
-        public static T Create(Func<string, object[], object> handler)
-        {
-            T proxy = DispatchProxy.Create<T, AppFake<T>>();
-            ((AppFake<T>)(object)proxy).m_handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args) => m_handler(method.Name, args);
-    }
-
     /// <summary>Příkazová řádka tak, jak ji spojuje App: čtení, kontrola, zpracování, výsledek, jediná instance.</summary>
     public sealed class AppCommandLineTests : IDisposable
     {
@@ -46,9 +30,9 @@ namespace WelreNex.MikroKasa.Tests
             m_subjects.ActivateStartupSubject();
             IClock clock = new SystemClock();
             // EET that cannot be reached: every issued receipt stays unsent (Pending).
-            IReceiptSender offline = AppFake<IReceiptSender>.Create((name, args) => name == "get_Target" ? DeliveryTarget.Eet : SendResult.TemporaryError("offline"));
+            IReceiptSender offline = Fake<IReceiptSender>.Create((name, args) => name == "get_Target" ? DeliveryTarget.Eet : SendResult.TemporaryError("offline"));
             m_delivery = new DeliveryService(m_subjects, clock, new[] { new DeliveryChannel(offline, p => true, p => null) });
-            IDialogService dialogs = AppFake<IDialogService>.Create((name, args) =>
+            IDialogService dialogs = Fake<IDialogService>.Create((name, args) =>
             {
                 if (name == "ShowError") m_errors.Add((string)args[0]);
                 return null;
@@ -58,7 +42,7 @@ namespace WelreNex.MikroKasa.Tests
                 ["get_SubjectManager"] = m_subjects, ["get_DialogService"] = dialogs, ["get_DeliveryService"] = m_delivery,
                 ["get_Clock"] = clock, ["get_TemplateProvider"] = new FileTemplateProvider(), ["get_AppSettingsStore"] = settings
             };
-            m_app = AppFake<IAppContext>.Create((name, args) => services.TryGetValue(name, out object value) ? value : null);
+            m_app = Fake<IAppContext>.Create((name, args) => services.TryGetValue(name, out object value) ? value : null);
         }
 
         public void Dispose()
@@ -75,7 +59,7 @@ namespace WelreNex.MikroKasa.Tests
             Assert.False(read.IsQuery);
             Assert.Null(OpenRequestReader.Read(CommandLineParser.Parse(args)));
             ReceiptRequestValidation validation = ReceiptRequestValidator.Validate(read, m_subjects);
-            var host = AppFake<IMainWindowHost>.Create((name, a) => null);
+            var host = Fake<IMainWindowHost>.Create((name, a) => null);
             var processor = new ReceiptRequestProcessor(m_app, ReceiptService.CreateDefault(m_app), host, TimeSpan.FromSeconds(5));
             ReceiptResult result = processor.Process(validation, true);
             Assert.Null(ReceiptResultWriter.WriteOutput(result, validation.Request));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.Services;
@@ -12,25 +11,6 @@ using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
 {
-    /// <summary>Interface fake: unknown calls return the default value.</summary>
-    public class CashFake<T> : DispatchProxy
-    {
-        private Func<MethodInfo, object[], object> m_handler;
-
-        public static T Create(Func<MethodInfo, object[], object> handler)
-        {
-            T proxy = DispatchProxy.Create<T, CashFake<T>>();
-            ((CashFake<T>)(object)proxy).m_handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            return m_handler(method, args)
-                ?? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
-        }
-    }
-
     public sealed class CashRegisterTests : IDisposable
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "mk-cash-" + Guid.NewGuid().ToString("N"));
@@ -41,17 +21,17 @@ namespace WelreNex.MikroKasa.Tests
         private bool m_confirm = true;
         private Action<CashClosingViewModel> m_fillClosing;
         private readonly IDialogService m_dialogs;
-        private readonly IDeliveryService m_delivery = CashFake<IDeliveryService>.Create(
-            (method, args) => method.Name == "GetUnsentDeliveries" ? new List<UnsentDelivery>() : null);
+        private readonly IDeliveryService m_delivery = Fake<IDeliveryService>.Create(
+            (name, args) => name == "GetUnsentDeliveries" ? new List<UnsentDelivery>() : null);
 
         public CashRegisterTests()
         {
             Directory.CreateDirectory(m_dir);
             m_journal = new SqliteReceiptJournal(Path.Combine(m_dir, SqliteReceiptJournal.FileName), () => new DateTime(2024, 3, 1, 10, 0, 0));
             m_subject = new SubjectContext("s1", m_dir, new PreferencesPersistor(Path.Combine(m_dir, "mikroKASA.preference")), m_journal);
-            m_dialogs = CashFake<IDialogService>.Create((method, args) =>
+            m_dialogs = Fake<IDialogService>.Create((name, args) =>
             {
-                switch (method.Name)
+                switch (name)
                 {
                     case "PromptCashMovement": return m_inputs.Dequeue();
                     case "Confirm": return m_confirm;

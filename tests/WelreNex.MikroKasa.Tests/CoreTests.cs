@@ -64,7 +64,7 @@ namespace WelreNex.MikroKasa.Tests
             m_subject.PreferencesStore.Current.IsPrireTraEnabled = true;
             DeliveryService delivery = CreateDeliveryService(m_subjects, m_clock, service.Url);
             var receiptService = new ReceiptService(new FileTemplateProvider(), null,
-                new ReceiptArchiver(MainFake<IDialogService>.Create((_, _) => null), Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
+                new ReceiptArchiver(Fake<IDialogService>.Create((_, _) => null), Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
             string number = m_subject.PreferencesStore.Current.DisplayReceiptNumber;
             var revenue = new Revenue(number);
             revenue.Add(new RevenueItem("Rohlík", 3, 2.50m, VatRate.Reduced));

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
@@ -13,25 +12,6 @@ using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
 {
-    /// <summary>Interface fake: unknown calls return the default value.</summary>
-    public class JournalFake<T> : DispatchProxy
-    {
-        private Func<MethodInfo, object[], object> m_handler;
-
-        public static T Create(Func<MethodInfo, object[], object> handler)
-        {
-            T proxy = DispatchProxy.Create<T, JournalFake<T>>();
-            ((JournalFake<T>)(object)proxy).m_handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            return m_handler(method, args)
-                ?? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
-        }
-    }
-
     public sealed class JournalTests : IDisposable
     {
         private static readonly DateTime NOW = new DateTime(2024, 3, 15, 12, 0, 0);
@@ -39,7 +19,7 @@ namespace WelreNex.MikroKasa.Tests
         private readonly SqliteReceiptJournal m_journal;
         private readonly SubjectContext m_subject;
         private readonly ISubjectManager m_subjects;
-        private readonly IClock m_clock = JournalFake<IClock>.Create((method, args) => NOW);
+        private readonly IClock m_clock = Fake<IClock>.Create((name, args) => NOW);
         private readonly DeliveryService m_delivery;
         private int m_ticks;
 
@@ -49,7 +29,7 @@ namespace WelreNex.MikroKasa.Tests
             m_journal = new SqliteReceiptJournal(Path.Combine(m_dir, SqliteReceiptJournal.FileName), () => NOW.AddSeconds(++m_ticks),
                 new IDeliveryDataStore[] { new EetDeliveryDataStore(), new PrireTraDeliveryDataStore() });
             m_subject = new SubjectContext("s1", m_dir, new PreferencesPersistor(Path.Combine(m_dir, "mikroKASA.preference")), m_journal);
-            m_subjects = JournalFake<ISubjectManager>.Create((method, args) => method.Name switch
+            m_subjects = Fake<ISubjectManager>.Create((name, args) => name switch
             {
                 "get_Subjects" => new List<SubjectInfo> { new SubjectInfo("s1", "Obchod") },
                 "get_ActiveSubjectId" => "s1",
@@ -87,13 +67,13 @@ namespace WelreNex.MikroKasa.Tests
             Receipt("B1", new DateTime(2024, 3, 5), 250m, ReceiptSource.CommandLine, null, false, Pay(PaymentMethod.Card, 250m));
             Receipt("C1", new DateTime(2024, 2, 20), 40m, ReceiptSource.Application, null, false, Pay(PaymentMethod.Cash, 40m));
             JournalQuery summaryQuery = null;
-            IWindowService windows = JournalFake<IWindowService>.Create((method, args) =>
+            IWindowService windows = Fake<IWindowService>.Create((name, args) =>
             {
-                if (method.Name == "ShowJournalSummary") summaryQuery = (JournalQuery)args[1];
+                if (name == "ShowJournalSummary") summaryQuery = (JournalQuery)args[1];
                 return null;
             });
-            var vm = new ReceiptJournalViewModel(m_subjects, m_delivery, m_clock, windows, JournalFake<IDialogService>.Create((m, a) => null),
-                JournalFake<IReceiptPrinter>.Create((m, a) => null), JournalFake<IReceiptArchive>.Create((m, a) => null), m_dir, _ => { });
+            var vm = new ReceiptJournalViewModel(m_subjects, m_delivery, m_clock, windows, Fake<IDialogService>.Create((m, a) => null),
+                Fake<IReceiptPrinter>.Create((m, a) => null), Fake<IReceiptArchive>.Create((m, a) => null), m_dir, _ => { });
             string[] Numbers() => vm.Receipts.Select(receipt => receipt.Number).OrderBy(number => number).ToArray();
 
             // This month by default.
@@ -187,9 +167,9 @@ namespace WelreNex.MikroKasa.Tests
             record.LastError = "Neplatný podpis";
             m_journal.UpdateDelivery(record);
             string prompt = null;
-            var dialogs = JournalFake<IDialogService>.Create((method, args) =>
+            var dialogs = Fake<IDialogService>.Create((name, args) =>
             {
-                if (method.Name != "PromptDismissNote") return null;
+                if (name != "PromptDismissNote") return null;
                 prompt = (string)args[0];
                 return "Storno";
             });

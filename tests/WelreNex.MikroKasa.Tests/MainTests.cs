@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.Services;
@@ -12,25 +11,6 @@ using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
 {
-    /// <summary>Interface fake: calls go to a handler; unknown calls return the default value.</summary>
-    public class MainFake<T> : DispatchProxy
-    {
-        private Func<string, object[], object> m_handler;
-
-        public static T Create(Func<string, object[], object> handler)
-        {
-            T proxy = DispatchProxy.Create<T, MainFake<T>>();
-            ((MainFake<T>)(object)proxy).m_handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo method, object[] args)
-        {
-            return m_handler(method.Name, args)
-                ?? (method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null);
-        }
-    }
-
     public sealed class MainTests : IDisposable
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "mk-main-" + Guid.NewGuid().ToString("N"));
@@ -39,7 +19,6 @@ namespace WelreNex.MikroKasa.Tests
         private readonly List<string> m_messages = new List<string>();
         private readonly List<bool> m_notePrompts = new List<bool>();
         private string m_note;
-        private bool m_confirm;
         private readonly List<object> m_confirmed = new List<object>();
         private readonly List<string> m_qrShown = new List<string>();
         private string m_nextNumber;
@@ -67,20 +46,20 @@ namespace WelreNex.MikroKasa.Tests
 
         private ResultViewModel CreateResultView(Revenue revenue)
         {
-            var templates = MainFake<ITemplateProvider>.Create((name, args) =>
+            var templates = Fake<ITemplateProvider>.Create((name, args) =>
                 name == "Load" ? "Účtenka č. $UCTENKA$\n$POLOZKY$\nCelkem: $TRZBA$ Kč\n$UHRADA$" : "šablona");
-            var clock = MainFake<IClock>.Create((name, args) => new DateTime(2024, 3, 1, 9, 30, 0));
+            var clock = Fake<IClock>.Create((name, args) => new DateTime(2024, 3, 1, 9, 30, 0));
             var service = new ReceiptService(templates, null, null, null, null, clock);
-            var subjects = MainFake<ISubjectManager>.Create((name, args) => name == "get_ActiveContext" ? m_subject : null);
-            var dialogs = MainFake<IDialogService>.Create((name, args) =>
+            var subjects = Fake<ISubjectManager>.Create((name, args) => name == "get_ActiveContext" ? m_subject : null);
+            var dialogs = Fake<IDialogService>.Create((name, args) =>
             {
                 if (name == "PromptPaymentNote") { m_notePrompts.Add((bool)args[0]); return m_note; }
-                if (name == "ConfirmPayment") { m_confirmed.Add(args[2] is QrCodePaymentDisplay qr ? qr : args[0]); return m_confirm; }
+                if (name == "ConfirmPayment") { m_confirmed.Add(args[2] is QrCodePaymentDisplay qr ? qr : args[0]); return false; }
                 if (name.StartsWith("Show")) m_messages.Add((string)args[0]);
                 return null;
             });
-            var edited = MainFake<IEditedItemSource>.Create((name, args) => null);
-            var qrCodes = MainFake<IQrCodeService>.Create((name, args) => { if (name == "Show") m_qrShown.Add(((SpaydModel)args[0]).VariableSymbol); return null; });
+            var edited = Fake<IEditedItemSource>.Create((name, args) => null);
+            var qrCodes = Fake<IQrCodeService>.Create((name, args) => { if (name == "Show") m_qrShown.Add(((SpaydModel)args[0]).VariableSymbol); return null; });
             return new ResultViewModel(revenue, service, subjects, dialogs, edited, number => m_nextNumber = number, null, qrCodes);
         }
 

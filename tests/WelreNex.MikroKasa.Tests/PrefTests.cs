@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.Services;
 using WelreNex.MikroKasa.ViewModels;
@@ -168,26 +167,6 @@ namespace WelreNex.MikroKasa.Tests
             Answer("Confirm", true);
             viewModel.DeleteCommand.Execute(null);
             Assert.Equal(new[] { "Kopie", "Třetí" }, viewModel.Subjects.Select(s => s.Name));
-        }
-    }
-
-    /// <summary>Náhrada rozhraní: každé volání předá jménem metody obsluze.</summary>
-    public class Fake<T> : DispatchProxy where T : class
-    {
-        private Func<string, object[], object> m_handler;
-
-        public static T Create(Func<string, object[], object> handler)
-        {
-            T proxy = Create<T, Fake<T>>();
-            ((Fake<T>)(object)proxy).m_handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo targetMethod, object[] args)
-        {
-            object result = m_handler(targetMethod.Name, args ?? new object[0]);
-            Type type = targetMethod.ReturnType;
-            return result ?? (type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null);
         }
     }
 }
