@@ -21,14 +21,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
+using WelreNex.EET.Security;
 
 namespace EetService
 {
     public sealed class EetStandInService : IDisposable
     {
-        private const string SOAP_NS = "http://schemas.xmlsoap.org/soap/envelope/";
-        private const string WSSE_NS = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
-        private const string WSU_NS = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd";
         private const string EET_NS = "http://fs.mfcr.cz/eet/schema/v3";
         private const string DATE_FORMAT = "yyyy-MM-dd'T'HH:mm:sszzz";
 
@@ -141,7 +139,7 @@ namespace EetService
             }
 
             XmlNamespaceManager names = new XmlNamespaceManager(request.NameTable);
-            names.AddNamespace("soap", SOAP_NS);
+            names.AddNamespace("soap", WsSecurity.SOAP_NS);
             names.AddNamespace("eet", EET_NS);
             XmlElement header = (XmlElement)request.SelectSingleNode("/soap:Envelope/soap:Body/eet:Trzba/eet:Hlavicka", names);
             XmlElement data = (XmlElement)request.SelectSingleNode("/soap:Envelope/soap:Body/eet:Trzba/eet:Data", names);
@@ -165,7 +163,7 @@ namespace EetService
             {
                 return Error(uuid, bkp, now, 3, "XML zpráva nevyhověla kontrole XML schématu");
             }
-            if (bkp != FormatBkp(SHA1.HashData(pkp)))
+            if (bkp != EetSecurityCodes.ComputeBkp(pkp))
                 return Error(uuid, bkp, now, 5, "Neplatný kontrolní bezpečnostní kód poplatníka (BKP)");
 
             string dic = data.GetAttribute("dic_popl");
@@ -253,18 +251,7 @@ namespace EetService
         {
             try
             {
-                XmlElement body = (XmlElement)request.GetElementsByTagName("Body", SOAP_NS)[0];
-                XmlElement token = (XmlElement)request.GetElementsByTagName("BinarySecurityToken", WSSE_NS)[0];
-                XmlElement signature = (XmlElement)request.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
-                if (token == null || signature == null)
-                    return null;
-                X509Certificate2 certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(token.InnerText.Trim()));
-                WsuSignedXml signed = new WsuSignedXml(request);
-                signed.LoadXml(signature);
-                if (signed.SignedInfo.References.Count != 1 || ((Reference)signed.SignedInfo.References[0]).Uri != "#" + body.GetAttribute("Id", WSU_NS))
-                    return null;
-                using (RSA key = certificate.GetRSAPublicKey())
-                    return key != null && signed.CheckSignature(key) ? certificate : null;
+                return WsSecurity.Verify(request);
             }
             catch (Exception exception) when (exception is CryptographicException || exception is FormatException)
             {
@@ -287,29 +274,10 @@ namespace EetService
         /// <summary>Obálka odpovědi s podpisem těla (WS-Security) klíčem služby.</summary>
         private string Sign(string answer)
         {
-            string bodyId = "Body-" + Guid.NewGuid().ToString("N");
-            string tokenId = "X509-" + Guid.NewGuid().ToString("N");
             XmlDocument reply = new XmlDocument { PreserveWhitespace = true };
-            reply.LoadXml("<soapenv:Envelope xmlns:soapenv=\"" + SOAP_NS + "\"><soapenv:Header><wsse:Security xmlns:wsse=\"" + WSSE_NS + "\" xmlns:wsu=\"" + WSU_NS + "\" soapenv:mustUnderstand=\"1\">"
-                + "<wsse:BinarySecurityToken EncodingType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary\" ValueType=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3\" wsu:Id=\"" + tokenId + "\">"
-                + Convert.ToBase64String(m_replyCertificate.RawData) + "</wsse:BinarySecurityToken></wsse:Security></soapenv:Header>"
-                + "<soapenv:Body xmlns:wsu=\"" + WSU_NS + "\" wsu:Id=\"" + bodyId + "\"><eet:Odpoved xmlns:eet=\"" + EET_NS + "\">" + answer + "</eet:Odpoved></soapenv:Body></soapenv:Envelope>");
-
-            using (RSA key = m_replyCertificate.GetRSAPrivateKey())
-            {
-                WsuSignedXml signed = new WsuSignedXml(reply) { SigningKey = key };
-                signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
-                signed.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
-                Reference reference = new Reference("#" + bodyId) { DigestMethod = SignedXml.XmlDsigSHA256Url };
-                reference.AddTransform(new XmlDsigExcC14NTransform());
-                signed.AddReference(reference);
-                XmlDocument keyInfo = new XmlDocument();
-                keyInfo.LoadXml("<wsse:SecurityTokenReference xmlns:wsse=\"" + WSSE_NS + "\"><wsse:Reference URI=\"#" + tokenId + "\"/></wsse:SecurityTokenReference>");
-                signed.KeyInfo = new KeyInfo();
-                signed.KeyInfo.AddClause(new KeyInfoNode(keyInfo.DocumentElement));
-                signed.ComputeSignature();
-                reply.GetElementsByTagName("Security", WSSE_NS)[0].AppendChild(reply.ImportNode(signed.GetXml(), true));
-            }
+            reply.LoadXml("<soapenv:Envelope xmlns:soapenv=\"" + WsSecurity.SOAP_NS + "\"><soapenv:Header/>"
+                + "<soapenv:Body><eet:Odpoved xmlns:eet=\"" + EET_NS + "\">" + answer + "</eet:Odpoved></soapenv:Body></soapenv:Envelope>");
+            WsSecurity.Sign(reply, m_replyCertificate);
             return reply.OuterXml;
         }
 
@@ -317,12 +285,6 @@ namespace EetService
         private static string NewFik()
         {
             return Guid.NewGuid().ToString("D") + "-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(1)).ToLowerInvariant();
-        }
-
-        private static string FormatBkp(byte[] hash)
-        {
-            string hex = Convert.ToHexString(hash);
-            return string.Join("-", Enumerable.Range(0, 5).Select(index => hex.Substring(index * 8, 8)));
         }
 
         private static string Escape(string text)
@@ -335,28 +297,6 @@ namespace EetService
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
             using (StreamReader reader = new StreamReader(stream))
                 return reader.ReadToEnd();
-        }
-
-        /// <summary>SignedXml, který dohledá odkazovaný prvek i podle atributu <c>wsu:Id</c>.</summary>
-        private sealed class WsuSignedXml : SignedXml
-        {
-            public WsuSignedXml(XmlDocument document)
-                : base(document)
-            {
-            }
-
-            public override XmlElement GetIdElement(XmlDocument document, string idValue)
-            {
-                XmlElement element = base.GetIdElement(document, idValue);
-                if (element != null)
-                    return element;
-                foreach (XmlNode node in document.GetElementsByTagName("*"))
-                {
-                    if (node is XmlElement candidate && candidate.GetAttribute("Id", WSU_NS) == idValue)
-                        return candidate;
-                }
-                return null;
-            }
         }
     }
 }
