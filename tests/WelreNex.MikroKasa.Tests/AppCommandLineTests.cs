@@ -8,6 +8,7 @@ using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.Services;
 using WelreNex.MikroKasa.Storage.Sqlite;
+using WelreNex.MikroKasa.ViewModels;
 using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
@@ -40,7 +41,8 @@ namespace WelreNex.MikroKasa.Tests
             var services = new Dictionary<string, object>
             {
                 ["get_SubjectManager"] = m_subjects, ["get_DialogService"] = dialogs, ["get_DeliveryService"] = m_delivery,
-                ["get_Clock"] = clock, ["get_TemplateProvider"] = new FileTemplateProvider(), ["get_AppSettingsStore"] = settings
+                ["get_Clock"] = clock, ["get_TemplateProvider"] = new FileTemplateProvider(), ["get_AppSettingsStore"] = settings,
+                ["get_PreferencesStore"] = new ActiveSubjectPreferencesStore(m_subjects), ["get_QrCodeService"] = Fake<IQrCodeService>.Create((name, args) => null)
             };
             m_app = Fake<IAppContext>.Create((name, args) => services.TryGetValue(name, out object value) ? value : null);
         }
@@ -114,6 +116,26 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal(ReceiptResultStatus.NotFound, missing.Status);
             Assert.Equal(5, missing.ExitCode);
             Assert.Contains("Kod=5", File.ReadAllText(Out("stav2.ini")));
+        }
+
+        [Fact]
+        public void InteractiveRequest_IsPreparedInTheMainWindow_WithItsRevenueType()
+        {
+            var viewModel = new MainWindowViewModel(new Revenue("1"), m_app, new SharedData(), ReceiptService.CreateDefault(m_app));
+            var changed = new List<string>();
+            viewModel.RevenueItemEdit.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            var host = Fake<IMainWindowHost>.Create((name, args) => name == "ShowMainWindow" ? viewModel : null);
+            ReceiptRequestReadResult read = ReceiptRequestReader.Read(CommandLineParser.Parse(
+                new[] { "/nazev:Obraz", "/mnozstvi:1", "/cena:900", "/rezimtrzby:Artworks" }), m_dir);
+
+            ReceiptResult result = new ReceiptRequestProcessor(m_app, ReceiptService.CreateDefault(m_app), host)
+                .Process(ReceiptRequestValidator.Validate(read, m_subjects));
+
+            Assert.Equal(ReceiptResultStatus.Prepared, result.Status);
+            Assert.Equal("Obraz", Assert.Single(viewModel.ResultView.Revenue.Items).Name);
+            // The revenue-type combo follows the request's type.
+            Assert.Equal(RevenueType.Artworks, viewModel.RevenueItemEdit.SelectedRevenueType);
+            Assert.Contains(nameof(RevenueItemEditViewModel.SelectedRevenueType), changed);
         }
 
         [Fact]

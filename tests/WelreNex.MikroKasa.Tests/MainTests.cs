@@ -94,6 +94,24 @@ namespace WelreNex.MikroKasa.Tests
         }
 
         [Fact]
+        public void PayDefaultCommand_IssuesWithTheDefaultMethodFromPreferences()
+        {
+            var revenue = new Revenue("1");
+            revenue.Add(new RevenueItem("Káva", 1, 45m, VatRate.Basic));
+            ResultViewModel view = CreateResultView(revenue);
+            Preferences preferences = m_subject.PreferencesStore.Current;
+            preferences.DefaultPaymentMethod = PaymentMethod.None;
+
+            Assert.True(view.PayDefaultCommand.CanExecute(null));
+            view.PayDefaultCommand.Execute(null);
+
+            Assert.Equal(PaymentMethod.None, Saved().Single().Payments.Single().Method);
+            // A default method that is switched off gives way to the first enabled one.
+            preferences.IsNoPaymentEnabled = false;
+            Assert.Equal(PaymentMethod.Cash, view.DefaultPaymentMethod);
+        }
+
+        [Fact]
         public void Pay_RefusesZeroTotalAndQrRefund_AndAsksNoteOnlyWhereNeeded()
         {
             var revenue = new Revenue("1");

@@ -179,7 +179,7 @@ namespace WelreNex.MikroKasa.ViewModels
 
             m_appContext.QrCodeService.Hide();
             // Druh se nastavi bez ulozeni do preferenci.
-            SetField(ref m_selectedRevenueType, revenueType);
+            SetField(ref m_selectedRevenueType, revenueType, nameof(SelectedRevenueType));
             m_sharedData.RevenueType = revenueType;
             m_revenue.RevenueNumber = RevenueNumber;
             foreach (RevenueItem item in items)
