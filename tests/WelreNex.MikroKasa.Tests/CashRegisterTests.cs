@@ -99,7 +99,7 @@ namespace WelreNex.MikroKasa.Tests
 
             Assert.Equal(1, preview.Number);
             Assert.Equal(1400m, preview.ExpectedAmount);
-            Assert.Equal(4, preview.Revenue.ReceiptCount);
+            Assert.Equal((4, 900m, 1), (preview.Revenue.ReceiptCount, preview.Revenue.TotalAmount, preview.Revenue.RefundCount));
             var rows = preview.PaymentRows;
             Assert.Equal(new[] { "Hotově", "QR kódem", "Kartou", "Bez způsobu platby" }, rows.Select(row => row.Name));
             Assert.Equal((1500m, 100m, (decimal?)null), (rows[0].IncomeAmount, rows[0].ExpenseAmount, rows[0].ClosingAmount));

@@ -152,6 +152,37 @@ namespace WelreNex.MikroKasa.Tests
         }
 
         [Fact]
+        public void ShippedTemplates_FitThePrintWidth_WithTwoVatRates()
+        {
+            Preferences preferences = m_subject.PreferencesStore.Current;
+            int width = preferences.PrintWidth;
+            // No cut at the width, so an over-long template line shows as it would be printed in two pieces.
+            preferences.PrintWidth = 1000;
+            preferences.TaxIdNumber = "CZ1234567890";
+            preferences.BusinessId = "999999";
+            preferences.CashRegisterId = "POKLADNA-1";
+            var templates = new HashSet<string>();
+            foreach (bool isVatPayer in new[] { true, false })
+            {
+                foreach (RevenueType type in new[] { RevenueType.Standard, RevenueType.UsedGoods })
+                {
+                    preferences.IsVatPayer = isVatPayer;
+                    var revenue = new Revenue("2024/000123", new SharedData { RevenueType = type });
+                    revenue.Add(new RevenueItem("Káva", 1, 99999.99m, VatRate.Basic));
+                    revenue.Add(new RevenueItem("Dort", 1, 99999.99m, VatRate.Reduced));
+                    var renderer = new ReceiptTemplateRenderer(Receipt.Create(revenue, new DateTime(2024, 3, 1), false), preferences);
+                    templates.Add(renderer.TemplateName);
+
+                    string text = renderer.RenderTemplate(new FileTemplateProvider().Load(renderer.TemplateName));
+
+                    Assert.Contains("99999,99", text);
+                    Assert.All(text.Split(Environment.NewLine), line => Assert.True(line.Length <= width, line));
+                }
+            }
+            Assert.Equal(4, templates.Count);
+        }
+
+        [Fact]
         public void Revenue_TotalsAndVatSums_FollowRatesAndScheme()
         {
             var shared = new SharedData { RevenueType = RevenueType.Standard };
