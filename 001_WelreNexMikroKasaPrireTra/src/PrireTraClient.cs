@@ -58,11 +58,6 @@ namespace WelreNex.MikroKasa.PrireTra
             };
         }
 
-        public Uri ServerUrl
-        {
-            get { return m_httpClient.BaseAddress; }
-        }
-
         public static string GetDraftPath(Guid draftId)
         {
             return DRAFTS_PATH + "/" + draftId.ToString("D");

@@ -2,7 +2,7 @@
 // 127.0.0.1; it answers as the playground (test="true"). It checks the message signature, the
 // security codes and the data like the service does, answers a fiscal code (FIK), code 0 for
 // verification mode or an EET error code, adds EET warnings, and signs its reply with a key
-// certified by its own sub CA (the playground trust anchors shipped in 002).
+// certified by its own sub CA (Keys/playground-*.crt, embedded in 002 as the playground trust anchors).
 //
 // The taxpayer's DIC in the certificate: the subject CN when it has the DIC form (CZ + 8 to 10
 // digits), as in the EET certificates; a certificate without such a CN carries no DIC.
@@ -42,17 +42,13 @@ namespace EetService
         private readonly X509Certificate2 m_replyCertificate;
         // FIK already given for a BKP, so a repeated sending of the same receipt gets the same FIK.
         private readonly ConcurrentDictionary<string, string> m_fiks = new ConcurrentDictionary<string, string>();
-        private Task m_loop;
 
         public EetStandInService(int port)
         {
-            Port = port;
             Url = "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/eet/services/EETServiceSOAP/v3";
             m_listener.Prefixes.Add("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/");
             m_replyCertificate = X509Certificate2.CreateFromPem(ReadResource("reply.crt"), ReadResource("reply.key"));
         }
-
-        public int Port { get; }
 
         /// <summary>Adresa pro MIKROKASA_EET_URL.</summary>
         public string Url { get; }
@@ -70,7 +66,7 @@ namespace EetService
         public void Start()
         {
             m_listener.Start();
-            m_loop = Task.Run(AcceptLoop);
+            _ = Task.Run(AcceptLoop);
         }
 
         public void Stop()

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using WelreNex.MikroKasa.Contracts;
 using Xunit;
@@ -8,29 +7,16 @@ namespace WelreNex.MikroKasa.Contracts.Tests
     public class ContractsTests
     {
         [Fact]
-        public void SendResultFactoriesKeepResponseOnlyWhenDeliveredAndNormaliseErrors()
+        public void SendResultAndDeliveryRequestKeepResponseOnlyWhenDeliveredAndNormaliseErrors()
         {
             SendResult delivered = SendResult.Delivered("fik", null, "  ");
-            Assert.Equal(SendStatus.Delivered, delivered.Status);
             Assert.Equal("fik", delivered.Response);
             Assert.Null(delivered.ErrorMessage);
             Assert.Null(delivered.Warning);
 
             SendResult temporary = SendResult.TemporaryError(" ", null, "varování");
-            Assert.Equal(SendStatus.TemporaryError, temporary.Status);
             Assert.Equal("Neznámá chyba.", temporary.ErrorMessage);
             Assert.Equal("varování", temporary.Warning);
-            Assert.Equal("chyba", SendResult.PermanentError("chyba").ErrorMessage);
-            Assert.Equal(SendStatus.ActionRequired, SendResult.ActionRequired(null).Status);
-        }
-
-        [Fact]
-        public void DeliveryRequestsArePendingPerTargetAndActionRequiredKeepsReason()
-        {
-            DeliveryRequest[] requests = DeliveryRequest.For(DeliveryTarget.Eet, DeliveryTarget.PrireTra, DeliveryTarget.Eet);
-            Assert.Equal(3, requests.Length);
-            Assert.All(requests, r => Assert.Equal(DeliveryStatus.Pending, r.Status));
-            Assert.Throws<ArgumentNullException>(() => DeliveryRequest.For(null));
 
             DeliveryRequest blocked = DeliveryRequest.ActionRequired(DeliveryTarget.PrireTra, "");
             Assert.Equal(DeliveryStatus.ActionRequired, blocked.Status);

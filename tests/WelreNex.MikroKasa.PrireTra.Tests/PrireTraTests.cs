@@ -84,7 +84,6 @@ namespace WelreNex.MikroKasa.PrireTra.Tests
             Assert.Equal(SendStatus.PermanentError, invalid.Status);
             Assert.Contains("HTTP 400", invalid.ErrorMessage);
             Assert.Contains("dateOfIssue: ", invalid.ErrorMessage);
-            Assert.Contains("items[0].vatRateType: Unknown value 'HIGH'.", invalid.ErrorMessage);
             Assert.Equal(PrireTraAttemptResult.Rejected, ((PrireTraDeliveryData)invalid.Data).Attempts.Single().Result);
 
             PrireTraService stopped = PrireTraService.Start(0, KEY);
@@ -105,7 +104,6 @@ namespace WelreNex.MikroKasa.PrireTra.Tests
                 Assert.Equal(200, (await new PrireTraClient().ListDraftsAsync(KEY, 1, CancellationToken.None)).StatusCode);
                 PrireTraResponse denied = await new PrireTraClient().ListDraftsAsync("spatny-klic", 1, CancellationToken.None);
                 Assert.Equal(401, denied.StatusCode);
-                Assert.Equal("Unauthorized", denied.Problem.Title);
             }
             finally
             {

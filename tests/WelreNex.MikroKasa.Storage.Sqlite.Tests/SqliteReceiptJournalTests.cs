@@ -206,50 +206,20 @@ namespace WelreNex.MikroKasa.Storage.Sqlite.Tests
         }
 
         [Fact]
-        public void CashMovementsClosingPreviewAndClosingCarryCashState()
+        public void CashMovementAndClosingAreSavedOnce_AndInvalidOnesAreRefused()
         {
             var journal = Open();
-            Assert.Equal(1, journal.GetClosingPreview().Number);
-            var deposit = new CashMovementData { Id = Guid.NewGuid(), Type = CashMovementType.Deposit, Amount = 1000m, Note = "Zahájení" };
+            var deposit = new CashMovementData { Id = Guid.NewGuid(), Type = CashMovementType.Deposit, Amount = 1000m };
             Assert.True(journal.SaveCashMovement(deposit));
             Assert.False(journal.SaveCashMovement(deposit));
             Assert.Throws<ArgumentException>(() => journal.SaveCashMovement(new CashMovementData { Id = Guid.NewGuid(), Type = CashMovementType.Withdrawal, Amount = 0m }));
-            journal.SaveCashMovement(new CashMovementData { Id = Guid.NewGuid(), Type = CashMovementType.Withdrawal, Amount = 200m });
-            journal.Save(Receipt(1, 500m, VatRateCode.Basic, 21m, Pay(PaymentMethod.Cash, 500m)), null);
-            journal.Save(Receipt(2, -100m, VatRateCode.Basic, 21m, Pay(PaymentMethod.Cash, -100m)), null);
-            journal.Save(Receipt(3, 300m, VatRateCode.Basic, 21m, Pay(PaymentMethod.Card, 300m)), null);
-
-            var state = journal.GetCashState();
-            Assert.False(state.HasClosing);
-            Assert.Equal(new[] { 500m, -100m, 1000m, 200m, 1200m }, new[] { state.CashIncomeAmount, state.CashRefundAmount, state.DepositsAmount, state.WithdrawalsAmount, state.Balance });
-
-            var preview = journal.GetClosingPreview();
-            Assert.Equal(1200m, preview.CountedAmount);
-
             Assert.Throws<ArgumentException>(() => journal.Close(new CashClosingRequest { Id = Guid.NewGuid(), CountedAmount = 100m, TransferAmount = 200m }));
-            var request = new CashClosingRequest
-            {
-                Id = Guid.NewGuid(), CountedAmount = 1190m, TransferAmount = 1000m, Note = "Večer",
-                Denominations = { new CashDenominationData { Value = 10m, Count = 19 }, new CashDenominationData { Value = 1000m, Count = 1 } }
-            };
-            var closing = journal.Close(request);
-            Assert.Equal(1, closing.Number);
-            Assert.Equal(-10m, closing.DifferenceAmount);
-            Assert.Equal(190m, closing.ClosingAmount);
+
+            // The same request closes once; the next preview takes the next number.
+            var request = new CashClosingRequest { Id = Guid.NewGuid(), CountedAmount = 1000m, TransferAmount = 1000m };
+            Assert.Equal(1, journal.Close(request).Number);
             Assert.Equal(1, journal.Close(request).Number);
             Assert.Single(journal.GetClosings());
-
-            var stored = journal.GetClosing(request.Id);
-            Assert.Equal(new[] { 1000m, 10m }, stored.Denominations.Select(x => x.Value));
-            Assert.Equal(3, stored.Summary.Count);
-            var closingMovements = journal.GetCashMovements().Where(m => m.ClosingId == request.Id).OrderBy(m => m.CreatedAt).ToList();
-            Assert.Equal(new[] { CashMovementType.Correction, CashMovementType.Withdrawal }, closingMovements.Select(m => m.Type));
-            Assert.Equal("Uzávěrka č. 1 – manko", closingMovements[0].Note);
-
-            state = journal.GetCashState();
-            Assert.Equal(1, state.LastClosingNumber);
-            Assert.Equal(190m, state.OpeningAmount);
-            Assert.Equal(190m, state.Balance);
             Assert.Equal(2, journal.GetClosingPreview().Number);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using WelreNex.MikroKasa.CommandLine;
 using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
@@ -177,31 +176,14 @@ namespace WelreNex.MikroKasa.Tests
         }
 
         [Fact]
-        public void ReceiptRequest_IsForwardedOverThePipe_AndTheResultComesBack()
+        public void ReceiptRequest_IsForwardedAsAMessage_AndTheResultComesBack()
         {
-            string pipe = "mk-app-" + Guid.NewGuid().ToString("N").Substring(0, 12);
             ReceiptRequestReadResult read = ReceiptRequestReader.Read(CommandLineParser.Parse(
                 new[] { "/rezim:tichy", "/nazev:Čaj", "/mnozstvi:3", "/cena:12,50", "/platba:Card", "/id:obj-9" }), m_dir);
-            InstanceMessage received = null;
-            var completed = new ManualResetEventSlim();
-            using (var server = new InstanceServer(pipe, text =>
-                   {
-                       received = InstanceMessage.Parse(text);
-                       return InstanceMessage.SerializeResult(new ReceiptResult(ReceiptResultStatus.Rejected, new[] { "Běží jiná účtenka." },
-                           null, "3", null, null, null, null, null, null, null, null));
-                   }))
-            {
-                server.RequestCompleted += (_, _) => completed.Set();
-                server.Start();
 
-                ReceiptResult result = InstanceMessage.ParseResult(InstanceChannel.Send(pipe, InstanceMessage.ForReceipt(read).Serialize(), 5000));
-
-                Assert.Equal(ReceiptResultStatus.Rejected, result.Status);
-                Assert.Equal(4, result.ExitCode);
-                Assert.Equal("Běží jiná účtenka.", Assert.Single(result.Errors));
-                Assert.Equal("3", result.SubjectId);
-                Assert.True(completed.Wait(5000));
-            }
+            InstanceMessage received = InstanceMessage.Parse(InstanceMessage.ForReceipt(read).Serialize());
+            ReceiptResult result = InstanceMessage.ParseResult(InstanceMessage.SerializeResult(new ReceiptResult(ReceiptResultStatus.Rejected,
+                new[] { "Běží jiná účtenka." }, null, "3", null, null, null, null, null, null, null, null)));
 
             Assert.Equal(InstanceMessageType.Receipt, received.Type);
             ReceiptRequest request = received.Receipt.Request;
@@ -210,12 +192,16 @@ namespace WelreNex.MikroKasa.Tests
             Assert.Equal("obj-9", request.ExternalId);
             ReceiptRequestItem item = Assert.Single(request.Items);
             Assert.Equal(("Čaj", 3m, 12.5m), (item.Name, item.Quantity, item.UnitPrice));
+            Assert.Equal(ReceiptResultStatus.Rejected, result.Status);
+            Assert.Equal(4, result.ExitCode);
+            Assert.Equal("Běží jiná účtenka.", Assert.Single(result.Errors));
+            Assert.Equal("3", result.SubjectId);
 
             InstanceMessage open = InstanceMessage.Parse(InstanceMessage.Open(RequestedWindow.UnsentReceipts, "5").Serialize());
             Assert.Equal((InstanceMessageType.Open, RequestedWindow.UnsentReceipts, "5"), (open.Type, open.Window, open.SubjectId));
             Assert.Throws<FormatException>(() => InstanceMessage.Parse("Verze=1\nTyp=Receipt"));
             // No instance listens: App retries on TimeoutException.
-            Assert.Throws<TimeoutException>(() => InstanceChannel.Send(pipe + "x", "ahoj", 200));
+            Assert.Throws<TimeoutException>(() => InstanceChannel.Send("mk-app-" + Guid.NewGuid().ToString("N"), "ahoj", 200));
         }
     }
 }

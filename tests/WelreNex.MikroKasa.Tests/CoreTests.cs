@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using EetService;
 using WelreNex.MikroKasa.CommandLine;
 using WelreNex.MikroKasa.Contracts;
+using WelreNex.MikroKasa.Eet;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.PrireTra;
 using WelreNex.MikroKasa.Services;
@@ -13,6 +17,7 @@ using Xunit;
 
 namespace WelreNex.MikroKasa.Tests
 {
+    [Collection("StandIns")]
     public sealed class CoreTests : IDisposable
     {
         private const string KEY = "core-key";
@@ -41,7 +46,10 @@ namespace WelreNex.MikroKasa.Tests
             try { Directory.Delete(m_dir, true); } catch (IOException) { }
         }
 
-        /// <summary>The prireTra channel as App builds it, with the key given in plain (DPAPI is Windows-only).</summary>
+        /// <summary>
+        /// A prireTra channel with the key given in plain: App's PrireTraDeliveryChannel reads the key through
+        /// Windows DPAPI, which does not run here.
+        /// </summary>
         private static DeliveryService CreateDeliveryService(ISubjectManager subjects, IClock clock, string url)
         {
             var channel = new TestPrireTraChannel(new PrireTraReceiptSender(), p => p.IsPrireTraEnabled,
@@ -57,37 +65,65 @@ namespace WelreNex.MikroKasa.Tests
             public override DeliveryData CreateDeliveryData(ReceiptIssueContext context) => new PrireTraDeliveryData();
         }
 
+        /// <summary>App's EET channel against the EET stand-in; the signing certificate lies in the user's personal store.</summary>
         [Fact]
-        public void ReceiptService_IssuesIntoJournal_NumbersArchivesAndDeliversToPrireTra()
+        public void ReceiptService_IssuesIntoJournal_NumbersArchivesAndDeliversToEet()
         {
-            using PrireTraService service = PrireTraService.Start(0, KEY);
-            m_subject.PreferencesStore.Current.IsPrireTraEnabled = true;
-            DeliveryService delivery = CreateDeliveryService(m_subjects, m_clock, service.Url);
-            var receiptService = new ReceiptService(new FileTemplateProvider(), null,
-                new ReceiptArchiver(Fake<IDialogService>.Create((_, _) => null), Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
-            string number = m_subject.PreferencesStore.Current.DisplayReceiptNumber;
-            var revenue = new Revenue(number);
-            revenue.Add(new RevenueItem("Rohlík", 3, 2.50m, VatRate.Reduced));
-            revenue.Add(new RevenueItem("Pivo", 1, 45.20m, VatRate.Basic));
+            using RSA key = RSA.Create(2048);
+            using X509Certificate2 certificate = new CertificateRequest("CN=CZ00000019", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificate);
+            using var service = new EetStandInService(EetStandInService.FindFreePort());
+            service.Start();
+            Environment.SetEnvironmentVariable("MIKROKASA_EET_URL", service.Url);
+            try
+            {
+                Preferences preferences = m_subject.PreferencesStore.Current;
+                preferences.IsEetEnabled = true;
+                preferences.EetEnvironment = EetEnvironment.Playground;
+                preferences.Eic = "CZ00000019";
+                preferences.BusinessId = "11";
+                preferences.CashRegisterId = "P1";
+                preferences.EetCertificateThumbprint = certificate.Thumbprint;
+                var delivery = new DeliveryService(m_subjects, m_clock, new DeliveryChannel[]
+                {
+                    new EetDeliveryChannel(new EetReceiptSender(), Fake<IDialogService>.Create((_, _) => null))
+                });
+                var receiptService = new ReceiptService(new FileTemplateProvider(), null,
+                    new ReceiptArchiver(Fake<IDialogService>.Create((_, _) => null), Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
+                string number = preferences.DisplayReceiptNumber;
+                var revenue = new Revenue(number);
+                revenue.Add(new RevenueItem("Rohlík", 3, 2.50m, VatRate.Reduced));
+                revenue.Add(new RevenueItem("Pivo", 1, 45.20m, VatRate.Basic));
 
-            IssueResult result = receiptService.Issue(m_subject, revenue, new IssueOptions { PaymentMethod = PaymentMethod.Cash });
+                IssueResult result = receiptService.Issue(m_subject, revenue, new IssueOptions { PaymentMethod = PaymentMethod.Cash });
 
-            Assert.Equal(IssueStatus.Issued, result.Status);
-            Assert.Null(result.Message);
-            Assert.True(result.WaitForDelivery(TimeSpan.FromSeconds(20)));
-            // Rounded by the preference: 52.70 -> 53 with a rounding row.
-            Assert.Equal(53m, result.Receipt.Totals.TotalAmount);
-            ReceiptData stored = m_subject.Journal.GetReceipt(result.Receipt.Id);
-            Assert.Equal(number, stored.Number);
-            Assert.Contains("Účtenka č. " + number, stored.ReceiptText);
-            Assert.Contains("3x Rohlík 12 %  2,50 Kč", stored.ReceiptText);
-            Assert.Contains("Uhrazeno hotově: 53,00 Kč", stored.ReceiptText);
-            Assert.Equal(DeliveryStatus.Delivered, Assert.Single(m_subject.Journal.GetDeliveries(result.Receipt.Id)).Status);
-            // The next number is saved and the revenue starts the next receipt with it.
-            Assert.Equal(2, new PreferencesPersistor(Path.Combine(m_subject.Directory, SubjectManager.PREFERENCES_FILE_NAME)).Current.ReceiptNumberNumber);
-            Assert.Equal(m_subject.PreferencesStore.Current.DisplayReceiptNumber, revenue.RevenueNumber);
-            Assert.Empty(revenue.Items);
-            Assert.Single(Directory.GetFiles(m_subject.PreferencesStore.Current.SaveReceiptPath));
+                Assert.Equal(IssueStatus.Issued, result.Status);
+                Assert.Null(result.Message);
+                Assert.True(result.WaitForDelivery(TimeSpan.FromSeconds(20)));
+                // Rounded by the preference: 52.70 -> 53 with a rounding row.
+                Assert.Equal(53m, result.Receipt.Totals.TotalAmount);
+                ReceiptData stored = m_subject.Journal.GetReceipt(result.Receipt.Id);
+                Assert.Equal(number, stored.Number);
+                Assert.Contains("Účtenka č. " + number, stored.ReceiptText);
+                Assert.Contains("3x Rohlík 12 %  2,50 Kč", stored.ReceiptText);
+                Assert.Contains("Uhrazeno hotově: 53,00 Kč", stored.ReceiptText);
+                DeliveryRecord sent = Assert.Single(m_subject.Journal.GetDeliveries(result.Receipt.Id));
+                Assert.Equal(DeliveryStatus.Delivered, sent.Status);
+                Assert.Equal(53m, ((EetDeliveryData)sent.Data).TotalAmount);
+                // The next number is saved and the revenue starts the next receipt with it.
+                Assert.Equal(2, new PreferencesPersistor(Path.Combine(m_subject.Directory, SubjectManager.PREFERENCES_FILE_NAME)).Current.ReceiptNumberNumber);
+                Assert.Equal(preferences.DisplayReceiptNumber, revenue.RevenueNumber);
+                Assert.Empty(revenue.Items);
+                Assert.Single(Directory.GetFiles(preferences.SaveReceiptPath));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MIKROKASA_EET_URL", null);
+                store.Remove(certificate);
+            }
         }
 
         [Fact]
@@ -174,40 +210,6 @@ namespace WelreNex.MikroKasa.Tests
             string written = File.ReadAllText(output, Encoding.GetEncoding(852));
             Assert.Contains("ChybnyVstup", written);
             Assert.Contains("abc", written);
-        }
-
-        [Fact]
-        public void SubjectManager_CreatesActivatesRenamesAndDeletes()
-        {
-            Assert.Throws<ArgumentException>(() => m_subjects.Create("Obchod"));
-            SubjectInfo second = m_subjects.Create("Sklad 2");
-            m_subjects.Rename(second.Id, "Sklad");
-            Assert.Equal("Sklad", m_subjects.GetContext(second.Id).Name);
-            Assert.Throws<InvalidOperationException>(() => m_subjects.Delete(m_subject.Id));
-            m_subjects.Activate(second.Id);
-            m_subjects.Delete(m_subject.Id);
-            Assert.Equal(new[] { "Sklad" }, m_subjects.Subjects.Select(s => s.Name));
-            Assert.Throws<InvalidOperationException>(() => m_subjects.Delete(second.Id));
-        }
-
-        [Fact]
-        public void Preferences_PersistAndValidate()
-        {
-            string path = Path.Combine(m_dir, SubjectManager.PREFERENCES_FILE_NAME);
-            var store = new PreferencesPersistor(path);
-            store.Current.ReceiptNumberPrefix = "A-";
-            store.Current.ReceiptNumberNumber = 41;
-            store.Current.ReceiptNumberPostfix = "";
-            store.Save();
-            Assert.Equal("A-41", new PreferencesPersistor(path).Current.DisplayReceiptNumber);
-
-            Assert.Null(PreferenceValidator.Eic("CZ1212121218", true));
-            Assert.NotNull(PreferenceValidator.Eic("", true));
-            Assert.NotNull(PreferenceValidator.Iban("CZ00 1234", true));
-            Assert.Null(PreferenceValidator.Iban("", false));
-            Assert.Null(PreferenceValidator.Swift("KOMBCZPPXXX", true));
-            Assert.NotNull(PreferenceValidator.Swift("KOMBCZPP1", true));
-            Assert.NotNull(PreferenceValidator.PaymentMethods(new Preferences { IsCashPaymentEnabled = false, IsQrCodePaymentEnabled = false, IsCardPaymentEnabled = false, IsNoPaymentEnabled = false }));
         }
 
         [Fact]

@@ -26,7 +26,8 @@ namespace WelreNex.MikroKasa.Tests
                 .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
             var tester = new EetConnectionTester(new EetReceiptSender(new EetCertificateResolver(new CertificateStore(certificate))));
             var preferences = new Preferences { Eic = "CZ1212121218", BusinessId = "11", CashRegisterId = "P1", EetCertificateThumbprint = certificate.Thumbprint };
-            string directory = Path.GetTempPath();
+            string directory = Path.Combine(Path.GetTempPath(), "mk-pref-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
 
             using var service = new EetStandInService(EetStandInService.FindFreePort());
             service.Start();
@@ -55,13 +56,14 @@ namespace WelreNex.MikroKasa.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("MIKROKASA_EET_URL", null);
+                Directory.Delete(directory, true);
             }
         }
 
         [Fact]
         public async Task PrireTraConnection_KeyCheckedByService()
         {
-            PrireTraService service = PrireTraService.Start(0, "klic-1");
+            using PrireTraService service = PrireTraService.Start(0, "klic-1");
             var tester = new PrireTraConnectionTester(() => new PrireTraClient(service.Url, null));
 
             Assert.True((await tester.TestAsync(" klic-1 ")).IsSuccess);

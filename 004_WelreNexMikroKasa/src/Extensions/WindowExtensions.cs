@@ -100,14 +100,10 @@ namespace WelreNex.MikroKasa.Extensions
             return new WindowPlacement((int)bounds.Left, (int)bounds.Top, (int)bounds.Width, (int)bounds.Height, isMaximized);
         }
 
-        /// <summary>Nastaví okno podle uloženého umístění; mimo plochu obrazovek se umístění nepoužije.</summary>
+        /// <summary>Nastaví okno podle uloženého umístění.</summary>
         public static void RestorePlacement(this Window window, WindowPlacement placement)
         {
             if (window == null || placement == null || placement.Width <= 0 || placement.Height <= 0)
-                return;
-            var screen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
-                                  SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
-            if (!screen.IntersectsWith(new Rect(placement.Left, placement.Top, placement.Width, placement.Height)))
                 return;
             window.WindowStartupLocation = WindowStartupLocation.Manual;
             window.Left = placement.Left;

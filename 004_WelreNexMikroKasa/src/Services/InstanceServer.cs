@@ -175,11 +175,6 @@ namespace WelreNex.MikroKasa.Services
         /// </summary>
         private NamedPipeServerStream CreateServerStream()
         {
-            // Práva ACL má roura jen ve Windows; jinde (Unix domain socket) je roura bez nich.
-            if (!OperatingSystem.IsWindows())
-                return new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                                                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-
             var security = new PipeSecurity();
             using (var identity = WindowsIdentity.GetCurrent())
             {
@@ -194,13 +189,13 @@ namespace WelreNex.MikroKasa.Services
             // Several instances are allowed, so a new listening instance can exist while earlier
             // connections are still being handled.
             return NamedPipeServerStreamAcl.Create(m_pipeName,
-                                             PipeDirection.InOut,
-                                             NamedPipeServerStream.MaxAllowedServerInstances,
-                                             PipeTransmissionMode.Byte,
-                                             PipeOptions.Asynchronous,
-                                             0,
-                                             0,
-                                             security);
+                                                   PipeDirection.InOut,
+                                                   NamedPipeServerStream.MaxAllowedServerInstances,
+                                                   PipeTransmissionMode.Byte,
+                                                   PipeOptions.Asynchronous,
+                                                   0,
+                                                   0,
+                                                   security);
         }
 
         private readonly string m_pipeName;

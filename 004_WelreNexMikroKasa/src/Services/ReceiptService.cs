@@ -19,13 +19,9 @@ namespace WelreNex.MikroKasa.Services
         private readonly IDeliveryService m_deliveryService;
         private readonly IClock m_clock;
         private readonly ReceiptJournalWriter m_journalWriter;
-        private readonly IReadOnlyList<IReceiptBeforeRenderStep> m_beforeRenderSteps;
-        private readonly IReadOnlyList<IReceiptAfterIssueStep> m_afterIssueSteps;
 
         public ReceiptService(ITemplateProvider templateProvider, IReceiptPrinter printer, IReceiptArchive archive,
-            IWindowService windowService, IDeliveryService deliveryService, IClock clock,
-            IReadOnlyList<IReceiptBeforeRenderStep> beforeRenderSteps = null,
-            IReadOnlyList<IReceiptAfterIssueStep> afterIssueSteps = null)
+            IWindowService windowService, IDeliveryService deliveryService, IClock clock)
         {
             m_templateProvider = templateProvider ?? throw new ArgumentNullException(nameof(templateProvider));
             m_printer = printer;
@@ -34,8 +30,6 @@ namespace WelreNex.MikroKasa.Services
             m_deliveryService = deliveryService;
             m_clock = clock ?? throw new ArgumentNullException(nameof(clock));
             m_journalWriter = new ReceiptJournalWriter(deliveryService);
-            m_beforeRenderSteps = beforeRenderSteps ?? new IReceiptBeforeRenderStep[0];
-            m_afterIssueSteps = afterIssueSteps ?? new IReceiptAfterIssueStep[0];
         }
 
         /// <summary>Služba vystavení se službami aplikace.</summary>
@@ -64,14 +58,6 @@ namespace WelreNex.MikroKasa.Services
                 Receipt receipt = Receipt.Create(revenue, options.IssuedAt ?? m_clock.Now, isRoundAmount, options.ReceiptNumber,
                     options.Source, options.ExternalId, method, options.PaymentNote);
                 context = new ReceiptIssueContext(subject, receipt, options);
-
-                foreach (IReceiptBeforeRenderStep step in m_beforeRenderSteps)
-                {
-                    ReceiptStepResult stepResult = step.BeforeRender(context);
-                    if (stepResult.Status == IssueStatus.Cancelled) return IssueResult.Cancelled;
-                    if (stepResult.Status == IssueStatus.Failed) return IssueResult.Failed(stepResult.Message);
-                }
-
                 var renderer = new ReceiptTemplateRenderer(receipt, preferences, context.TemplateValues);
                 string template = m_templateProvider.Load(renderer.TemplateName);
                 if (template == null)
@@ -97,12 +83,6 @@ namespace WelreNex.MikroKasa.Services
             Task delivery = StartDelivery(subject, context.Receipt.Id, warnings);
             Print(context, preferences, warnings);
             Archive(context, subject, preferences, warnings);
-
-            foreach (IReceiptAfterIssueStep step in m_afterIssueSteps)
-            {
-                ReceiptStepResult stepResult = step.AfterIssue(context);
-                if (stepResult.Message != null) warnings.Add(stepResult.Message);
-            }
 
             return IssueResult.Issued(context.Receipt, warnings.Count > 0 ? string.Join(Environment.NewLine + Environment.NewLine, warnings) : null, delivery);
         }

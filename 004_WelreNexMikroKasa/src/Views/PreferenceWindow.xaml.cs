@@ -65,22 +65,6 @@ namespace WelreNex.MikroKasa.Views
 
         private void OnClosing(object sender, CancelEventArgs e)
         {
-            if (DialogResult != true && m_viewModel.HasUnsavedChanges)
-            {
-                bool? decision = m_appContext.DialogService.AskYesNoCancel(
-                    "Nastavení obsahuje neuložené změny. Chcete je uložit?", "Nastavení");
-                if (decision != false)
-                {
-                    // Ano: okno zavře až úspěšné uložení (CloseRequested), Storno: okno zůstane otevřené
-                    e.Cancel = true;
-                    if (decision == true)
-                    {
-                        Dispatcher.BeginInvoke(new Action(() => m_viewModel.SaveCommand.Execute(null)));
-                    }
-                    return;
-                }
-            }
-
             m_viewModel.SaveWindowPlacement((int)Left, (int)Top, (int)Width, (int)Height);
         }
 

@@ -15,10 +15,10 @@ namespace WelreNex.MikroKasa.Views
     {
         public ReceiptJournalWindow(ReceiptJournalViewModel viewModel, IAppSettingsStore appSettingsStore)
         {
-            DataContext = viewModel ?? throw new ArgumentNullException("viewModel");
+            DataContext = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
             if (appSettingsStore == null)
             {
-                throw new ArgumentNullException("appSettingsStore");
+                throw new ArgumentNullException(nameof(appSettingsStore));
             }
             InitializeComponent();
 

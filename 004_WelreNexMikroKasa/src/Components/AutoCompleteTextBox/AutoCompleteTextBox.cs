@@ -40,9 +40,6 @@ namespace WelreNex.MikroKasa.Components.AutoCompleteTextBox {
         public static readonly DependencyProperty DisplayMemberProperty = DependencyProperty.Register(
             nameof(DisplayMember), typeof(string), typeof(AutoCompleteTextBox), new PropertyMetadata(string.Empty));
 
-        public static readonly DependencyProperty MaxLengthProperty = DependencyProperty.Register(
-            nameof(MaxLength), typeof(int), typeof(AutoCompleteTextBox), new PropertyMetadata(0));
-
         private TextBox m_editor;
         private ListBox m_selector;
         private bool m_isSettingText;
@@ -78,14 +75,6 @@ namespace WelreNex.MikroKasa.Components.AutoCompleteTextBox {
             get { return (string)GetValue(DisplayMemberProperty); }
             set { SetValue(DisplayMemberProperty, value); }
         }
-
-        public int MaxLength {
-            get { return (int)GetValue(MaxLengthProperty); }
-            set { SetValue(MaxLengthProperty, value); }
-        }
-
-        /// <summary>Vnitřní textové pole (část šablony).</summary>
-        public TextBox Editor => m_editor;
 
         public override void OnApplyTemplate() {
             base.OnApplyTemplate();
@@ -200,7 +189,6 @@ namespace WelreNex.MikroKasa.Components.AutoCompleteTextBox {
                 Mode = BindingMode.TwoWay,
                 UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
             });
-            editor.SetBinding(TextBox.MaxLengthProperty, new Binding(nameof(MaxLength)) { RelativeSource = RelativeSource.TemplatedParent });
 
             var selector = new FrameworkElementFactory(typeof(ListBox), PART_SELECTOR);
             selector.SetBinding(ItemsControl.DisplayMemberPathProperty, new Binding(nameof(DisplayMember)) { RelativeSource = RelativeSource.TemplatedParent });
