@@ -120,7 +120,7 @@ namespace WelreNex.MikroKasa.Tests
         [Fact]
         public void InteractiveRequest_IsPreparedInTheMainWindow_WithItsRevenueType()
         {
-            var viewModel = new MainWindowViewModel(new Revenue("1"), m_app, new SharedData(), ReceiptService.CreateDefault(m_app));
+            var viewModel = new MainWindowViewModel(new Revenue("1"), m_app, new SharedData());
             var changed = new List<string>();
             viewModel.RevenueItemEdit.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
             var host = Fake<IMainWindowHost>.Create((name, args) => name == "ShowMainWindow" ? viewModel : null);

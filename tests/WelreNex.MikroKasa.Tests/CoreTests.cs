@@ -87,12 +87,10 @@ namespace WelreNex.MikroKasa.Tests
                 preferences.BusinessId = "11";
                 preferences.CashRegisterId = "P1";
                 preferences.EetCertificateThumbprint = certificate.Thumbprint;
-                var delivery = new DeliveryService(m_subjects, m_clock, new DeliveryChannel[]
-                {
-                    new EetDeliveryChannel(new EetReceiptSender(), Fake<IDialogService>.Create((_, _) => null))
-                });
+                IDialogService dialogs = Fake<IDialogService>.Create((_, _) => null);
+                var delivery = new DeliveryService(m_subjects, m_clock, new DeliveryChannel[] { new EetDeliveryChannel(new EetReceiptSender(), dialogs) });
                 var receiptService = new ReceiptService(new FileTemplateProvider(), null,
-                    new ReceiptArchiver(Fake<IDialogService>.Create((_, _) => null), Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
+                    new ReceiptArchiver(dialogs, Path.Combine(m_dir, "Archiv")), null, delivery, m_clock);
                 string number = preferences.DisplayReceiptNumber;
                 var revenue = new Revenue(number);
                 revenue.Add(new RevenueItem("Rohlík", 3, 2.50m, VatRate.Reduced));

@@ -161,6 +161,7 @@ namespace WelreNex.MikroKasa.Tests
             preferences.TaxIdNumber = "CZ1234567890";
             preferences.BusinessId = "999999";
             preferences.CashRegisterId = "POKLADNA-1";
+            var provider = new FileTemplateProvider();
             var templates = new HashSet<string>();
             foreach (bool isVatPayer in new[] { true, false })
             {
@@ -173,7 +174,7 @@ namespace WelreNex.MikroKasa.Tests
                     var renderer = new ReceiptTemplateRenderer(Receipt.Create(revenue, new DateTime(2024, 3, 1), false), preferences);
                     templates.Add(renderer.TemplateName);
 
-                    string text = renderer.RenderTemplate(new FileTemplateProvider().Load(renderer.TemplateName));
+                    string text = renderer.RenderTemplate(provider.Load(renderer.TemplateName));
 
                     Assert.Contains("99999,99", text);
                     Assert.All(text.Split(Environment.NewLine), line => Assert.True(line.Length <= width, line));
