@@ -100,7 +100,8 @@ public partial class RevenueItemEditControl
             // inserting a new one.
             if (!string.IsNullOrEmpty(tb.SelectedText))
             {
-                text = text.Replace(tb.SelectedText, "");
+                caret = tb.SelectionStart;
+                text = text.Remove(tb.SelectionStart, tb.SelectionLength);
             }
             // Allows at most one separator. For example, a cs-CZ language gives ",", so pressing
             // numpad decimal at the end of "12" yields "12,".
