@@ -135,6 +135,13 @@ namespace WelreNex.MikroKasa.Tests
             // The revenue-type combo follows the request's type.
             Assert.Equal(RevenueType.Artworks, viewModel.RevenueItemEdit.SelectedRevenueType);
             Assert.Contains(nameof(RevenueItemEditViewModel.SelectedRevenueType), changed);
+
+            // Preferences saved with another type leave the type that the items fixed.
+            Preferences preferences = m_app.PreferencesStore.Current.Copy();
+            preferences.RevenueType = RevenueType.Antiques;
+            m_app.PreferencesStore.Replace(preferences);
+            Assert.Equal(RevenueType.Artworks, viewModel.RevenueItemEdit.SelectedRevenueType);
+            Assert.False(viewModel.RevenueItemEdit.CanChangeRevenueType);
         }
 
         [Fact]

@@ -270,6 +270,11 @@ namespace WelreNex.MikroKasa.ViewModels
         private void UpdateRevenueTypeFromPreferences()
         {
             Preferences preferences = m_appContext.PreferencesStore.Current;
+            if (m_revenue.Items.Count > 0)
+            {
+                SetField(ref m_selectedRevenueType, m_sharedData.RevenueType, nameof(SelectedRevenueType));
+                return;
+            }
             SelectedRevenueType = preferences.RevenueType;
             // Needed because the setter returns early when the selection is unchanged and then
             // leaves the shared type alone.
