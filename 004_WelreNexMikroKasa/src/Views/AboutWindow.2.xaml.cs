@@ -19,27 +19,27 @@ namespace WelreNex.MikroKasa.Views
         /// </summary>
         private void TextBlockWww_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start("https://www.vendor.example");
+            Process.Start(new ProcessStartInfo("https://www.vendor.example") { UseShellExecute = true });
         }
 
         private void TextBlockDuel_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start("https://www.vendor.example/duel");
+            Process.Start(new ProcessStartInfo("https://www.vendor.example/duel") { UseShellExecute = true });
         }
 
         private void TextBlockStereo_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start("https://www.vendor.example/stereo/");
+            Process.Start(new ProcessStartInfo("https://www.vendor.example/stereo/") { UseShellExecute = true });
         }
 
         private void TextBlockHelp_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start("https://www.vendor.example/mikrokasa");
+            Process.Start(new ProcessStartInfo("https://www.vendor.example/mikrokasa") { UseShellExecute = true });
         }
 
         private void RemoveAccess_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            Process.Start("https://www.vendor.example/podpora/vzdalena-sprava");
+            Process.Start(new ProcessStartInfo("https://www.vendor.example/podpora/vzdalena-sprava") { UseShellExecute = true });
         }
     }
 }
