@@ -144,13 +144,13 @@ namespace WelreNex.MikroKasa.Services
         public void OpenUrl(string url)
         {
             // Hands the URL to the shell, which opens it in the default browser.
-            System.Diagnostics.Process.Start(url);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         public void OpenFolder(string path)
         {
             // Hands the path to the shell, which opens it in the file manager.
-            System.Diagnostics.Process.Start(path);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
         }
 
         private readonly IAppContext m_appContext;
