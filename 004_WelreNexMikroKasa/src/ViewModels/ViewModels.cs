@@ -992,6 +992,11 @@ namespace WelreNex.MikroKasa.ViewModels
         private void UpdateRevenueTypeFromPreferences()
         {
             Preferences preferences = m_appContext.PreferencesStore.Current;
+            if (m_revenue.Items.Count > 0)
+            {
+                SetField(ref m_selectedRevenueType, m_sharedData.RevenueType, nameof(SelectedRevenueType));
+                return;
+            }
             SelectedRevenueType = preferences.RevenueType;
             // This is set explicitly, because the setter skips updating shared data when the value
             // has not changed.
