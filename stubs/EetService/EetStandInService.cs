@@ -2,7 +2,7 @@
 // 127.0.0.1; it answers as the playground (test="true"). It checks the message signature, the
 // security codes and the data like the service does, answers a fiscal code (FIK), code 0 for
 // verification mode or an EET error code, adds EET warnings, and signs its reply with a key
-// certified by its own sub CA (Keys/playground-*.crt, embedded in 002 as the playground trust anchors).
+// certified by its own sub CA (Keys/playground-*.crt, embedded in WelreNex.MikroKasa.Eet as the playground trust anchors).
 //
 // The taxpayer's DIC in the certificate: the subject CN when it has the DIC form (CZ + 8 to 10
 // digits), as in the EET certificates; a certificate without such a CN carries no DIC.
