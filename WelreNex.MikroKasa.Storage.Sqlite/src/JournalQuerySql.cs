@@ -55,7 +55,7 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 			// Matches receipts that have no Delivery row at all for the target. Status filters are
 			// not combined with this branch.
 			if (query.DeliveryFilter == DeliveryFilter.NoDelivery)
-				sql.m_conditions.Add("NOT EXISTS (" + "SELECT 1 FROM Delivery d WHERE d.ReceiptId = r.Id AND d.Target = " + Target() + ")");
+				sql.m_conditions.Add("NOT EXISTS (SELECT 1 FROM Delivery d WHERE d.ReceiptId = r.Id AND d.Target = " + Target() + ")");
 
 			var deliveryConditions = new List<string>();
 			if (query.DeliveryFilter != DeliveryFilter.All &&

@@ -9,7 +9,7 @@ using WelreNex.MikroKasa.Contracts;
 namespace WelreNex.MikroKasa.Storage.Sqlite
 {
 	/// <summary>
-	/// Uchová doklady a stav jejich odbavení v jednom souboru {FileName} na stanici.
+	/// Uchová doklady a stav jejich odbavení v jednom souboru <see cref="FileName"/> na stanici.
 	/// </summary>
 	public sealed class SqliteReceiptJournal : IReceiptJournal
 	{
@@ -1305,10 +1305,10 @@ namespace WelreNex.MikroKasa.Storage.Sqlite
 						// consistent copy of the live file.
 						source.BackupDatabase(destination, "main", "main", -1, null, 0);
 						// Kopie se přepne do režimu bez souborů -wal a -shm.
-						using (var journal = destination.CreateCommand())
+						using (var command = destination.CreateCommand())
 						{
-							journal.CommandText = "PRAGMA journal_mode = DELETE";
-							journal.ExecuteNonQuery();
+							command.CommandText = "PRAGMA journal_mode = DELETE";
+							command.ExecuteNonQuery();
 						}
 					}
 				}
