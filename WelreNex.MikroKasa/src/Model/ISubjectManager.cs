@@ -27,7 +27,7 @@ namespace WelreNex.MikroKasa.Model
         ArchiveRename GetArchiveRename(string id, string newName);
         void Rename(string id, string name, bool moveArchive = false);
         /// <summary>
-        /// Returns a string after deleting the subject.
+        /// Returns the path of the sales-list backup copy, or null when the subject had no sales list.
         /// </summary>
         string Delete(string id);
         event EventHandler SubjectsChanged;

@@ -95,9 +95,7 @@ namespace WelreNex.MikroKasa.Model
 				receiptTemplate = receiptTemplate.Replace(value.Key, value.Value ?? string.Empty);
 			}
 
-			string text = WrapLines(receiptTemplate);
-
-			return text;
+			return WrapLines(receiptTemplate);
 		}
 
 		private static KeyValuePair<string, Func<ReceiptTemplateRenderer, string>> Value(

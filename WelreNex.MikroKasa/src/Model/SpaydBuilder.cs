@@ -41,8 +41,7 @@ namespace WelreNex.MikroKasa.Model
 
         public static string Build( SpaydModel model, string message )
         {
-            var instance = new SpaydBuilder( model, message );
-            return instance.Build();
+            return new SpaydBuilder( model, message ).Build();
         }
 
         private string Build()

@@ -30,14 +30,12 @@ namespace WelreNex.MikroKasa.Model
 
         public IPreferencesStore PreferencesStore { get; }
 
-        /// <summary>
-        /// Name is read from the current preferences on every access, so a rename shows without
-        /// rebuilding the context.
-        /// </summary>
         public IReceiptJournal Journal { get; }
 
         /// <summary>
         /// Název subjektu na vyžádání, protože ten je v nastavení.
+        /// Name is read from the current preferences on every access, so a rename shows without
+        /// rebuilding the context.
         /// </summary>
         public string Name => PreferencesStore.Current.SubjectName;
     }
