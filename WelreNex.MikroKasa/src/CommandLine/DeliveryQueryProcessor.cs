@@ -109,7 +109,7 @@ namespace WelreNex.MikroKasa.CommandLine
             // The newest receipt by IssuedAt wins. The sort is stable, so on equal times the first
             // match in subject order is kept.
             var latest = found.OrderByDescending(pair => pair.Value.IssuedAt).First();
-            var subject2 = latest.Key;
+            var matchedSubject = latest.Key;
             var receipt = latest.Value;
             if (found.Count > 1)
             {
@@ -121,14 +121,14 @@ namespace WelreNex.MikroKasa.CommandLine
             {
                 var now = m_clock.Now;
                 // The overdue age is taken for each record's own target, not only EET. If reading
-                // fails, deliveries stays null and the result is still Ok.
-                deliveries = subject2.Journal.GetDeliveries(receipt.Id).Select(record => ReceiptDeliveryResult.From(record, GetOverdueAge(subject2, record.Target), now)).ToList();
+                // fails, deliveries stays null and the result is still Queried.
+                deliveries = matchedSubject.Journal.GetDeliveries(receipt.Id).Select(record => ReceiptDeliveryResult.From(record, GetOverdueAge(matchedSubject, record.Target), now)).ToList();
             }
             catch (Exception ex)
             {
-                warnings.Add($"Stav odeslání účtenky nelze přečíst ze seznamu tržeb subjektu {subject2.Name}: {ex.Message}");
+                warnings.Add($"Stav odeslání účtenky nelze přečíst ze seznamu tržeb subjektu {matchedSubject.Name}: {ex.Message}");
             }
-            return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), subject2.Id, receipt.Id, receipt.Number, receipt.IssuedAt, receipt.TotalAmount, deliveries, found.Count, paymentMethod: receipt.Payments?.FirstOrDefault()?.Method);
+            return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), matchedSubject.Id, receipt.Id, receipt.Number, receipt.IssuedAt, receipt.TotalAmount, deliveries, found.Count, paymentMethod: receipt.Payments?.FirstOrDefault()?.Method);
         }
 
         private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.Eet)

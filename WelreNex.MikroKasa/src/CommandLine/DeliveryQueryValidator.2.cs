@@ -28,17 +28,17 @@ namespace WelreNex.MikroKasa.CommandLine {
 			HashSet<string> specifiedKeys = new HashSet<string>(readResult.SpecifiedKeys, System.StringComparer.OrdinalIgnoreCase);
 			// Specified keys outside s_allowedKeys are each reported in FormatKey form. Comparison
 			// ignores case.
-			List<string> unusedKeys = readResult.SpecifiedKeys.Where(key => !s_allowedKeys.Contains(key, System.StringComparer.OrdinalIgnoreCase)).Select(FormatKey).ToList();
+			List<string> disallowedKeys = readResult.SpecifiedKeys.Where(key => !s_allowedKeys.Contains(key, System.StringComparer.OrdinalIgnoreCase)).Select(FormatKey).ToList();
 			if (request.Items.Count > 0) {
-				unusedKeys.Add("položky účtenky (/nazev:, /cena:, …, [PolozkaN])");
+				disallowedKeys.Add("položky účtenky (/nazev:, /cena:, …, [PolozkaN])");
 			}
-			if (unusedKeys.Count > 0) {
-				errors.Add("Dotaz (/dotaz:) nepovoluje: " + string.Join(", ", unusedKeys) + ".");
+			if (disallowedKeys.Count > 0) {
+				errors.Add("Dotaz (/dotaz:) nepovoluje: " + string.Join(", ", disallowedKeys) + ".");
 			}
-			bool useConsoleOutput = request.OutputPath == null;
+			bool isOutputMissing = request.OutputPath == null;
 			// A specified Vystup that yields no OutputPath passes this check, and the result is
-			// then flagged for console output.
-			if (useConsoleOutput && !specifiedKeys.Contains("Vystup")) {
+			// then flagged as missing output.
+			if (isOutputMissing && !specifiedKeys.Contains("Vystup")) {
 				errors.Add("Dotaz (/dotaz:) vyžaduje výstupní soubor (/vystup:, v INI Vystup=).");
 			}
 			ReceiptRequestValidator.CheckOutputPath(request.OutputPath, errors);
@@ -56,7 +56,7 @@ namespace WelreNex.MikroKasa.CommandLine {
 			bool isValidQuery = (errors.Count == 0) && (request.Query != null);
 			// Subject Ids and the warning are passed on only when the query is valid; otherwise
 			// they are empty or null.
-			return new DeliveryQueryValidation(request, errors, isValidQuery ? subjects.Select(s => s.Id).ToList() : new List<string>(), isValidQuery ? warning : null, useConsoleOutput);
+			return new DeliveryQueryValidation(request, errors, isValidQuery ? subjects.Select(s => s.Id).ToList() : new List<string>(), isValidQuery ? warning : null, isOutputMissing);
 		}
 
 		/// <summary>

@@ -374,39 +374,39 @@ namespace WelreNex.MikroKasa.CommandLine
 
             foreach (KeyValuePair<string, string> value in values.Skip(2))
             {
-                string text2 = value.Value;
+                string valueText = value.Value;
                 switch (value.Key)
                 {
-                    case ERROR_KEY: errors.Add(text2 ?? string.Empty); break;
-                    case WARNING_KEY: warning = text2; break;
-                    case SUBJECT_KEY: subject = text2; break;
-                    case RECEIPT_ID_KEY: receiptId = text2 == null ? (Guid?)null : ParseGuid(text2); break;
-                    case NUMBER_KEY: number = text2; break;
-                    case TIME_KEY: issuedAt = text2 == null ? (DateTime?)null : ParseTime(text2); break;
-                    case TOTAL_KEY: total = ParseDecimal(text2, value.Key); break;
-                    case PAYMENT_KEY: paymentMethod = ParseOptionalEnum<PaymentMethod>(text2, value.Key); break;
+                    case ERROR_KEY: errors.Add(valueText ?? string.Empty); break;
+                    case WARNING_KEY: warning = valueText; break;
+                    case SUBJECT_KEY: subject = valueText; break;
+                    case RECEIPT_ID_KEY: receiptId = valueText == null ? (Guid?)null : ParseGuid(valueText); break;
+                    case NUMBER_KEY: number = valueText; break;
+                    case TIME_KEY: issuedAt = valueText == null ? (DateTime?)null : ParseTime(valueText); break;
+                    case TOTAL_KEY: total = ParseDecimal(valueText, value.Key); break;
+                    case PAYMENT_KEY: paymentMethod = ParseOptionalEnum<PaymentMethod>(valueText, value.Key); break;
                     // Delivery keys apply to the most recent Doruceni line, so they must follow
                     // it. A delivery key before any Doruceni throws. If DoruceniStav is left out,
                     // Status keeps the enum's default value.
-                    case DELIVERY_KEY: deliveries.Add(new DeliveryBuilder { Target = ParseEnum<DeliveryTarget>(text2, value.Key) }); break;
-                    case DELIVERY_STATUS_KEY: CurrentDelivery(deliveries, value.Key).Status = ParseEnum<DeliveryStatus>(text2, value.Key); break;
-                    case DELIVERY_RESPONSE_KEY: CurrentDelivery(deliveries, value.Key).Response = text2; break;
-                    case DELIVERY_ERROR_KEY: CurrentDelivery(deliveries, value.Key).Error = text2; break;
-                    case DELIVERY_POK_KEY: CurrentDelivery(deliveries, value.Key).Pok = text2; break;
+                    case DELIVERY_KEY: deliveries.Add(new DeliveryBuilder { Target = ParseEnum<DeliveryTarget>(valueText, value.Key) }); break;
+                    case DELIVERY_STATUS_KEY: CurrentDelivery(deliveries, value.Key).Status = ParseEnum<DeliveryStatus>(valueText, value.Key); break;
+                    case DELIVERY_RESPONSE_KEY: CurrentDelivery(deliveries, value.Key).Response = valueText; break;
+                    case DELIVERY_ERROR_KEY: CurrentDelivery(deliveries, value.Key).Error = valueText; break;
+                    case DELIVERY_POK_KEY: CurrentDelivery(deliveries, value.Key).Pok = valueText; break;
                     // ReceivedAt is a DateTimeOffset and keeps its offset. LastAttemptAt is a
                     // DateTime and keeps its Kind. That is why the two use different parsers.
-                    case DELIVERY_RECEIVED_KEY: CurrentDelivery(deliveries, value.Key).ReceivedAt = text2 == null ? (DateTimeOffset?)null : ParseTimeOffset(text2); break;
-                    case DELIVERY_ENVIRONMENT_KEY: CurrentDelivery(deliveries, value.Key).Environment = ParseOptionalEnum<EetEnvironment>(text2, value.Key); break;
-                    case DELIVERY_TEST_KEY: CurrentDelivery(deliveries, value.Key).IsTest = ParseBool(text2, value.Key); break;
-                    case DELIVERY_VERIFICATION_KEY: CurrentDelivery(deliveries, value.Key).IsVerification = ParseBool(text2, value.Key); break;
-                    case DELIVERY_WARNINGS_KEY: CurrentDelivery(deliveries, value.Key).Warnings = text2; break;
-                    case DELIVERY_ERROR_CODE_KEY: CurrentDelivery(deliveries, value.Key).ErrorCode = text2 == null ? (int?)null : ParseInt(text2, value.Key); break;
-                    case DELIVERY_TRANSACTION_ID_KEY: CurrentDelivery(deliveries, value.Key).TransactionId = text2; break;
-                    case DELIVERY_DRAFT_ID_KEY: CurrentDelivery(deliveries, value.Key).DraftId = text2; break;
-                    case DELIVERY_ATTEMPTS_KEY: CurrentDelivery(deliveries, value.Key).Attempts = text2 == null ? (int?)null : ParseInt(text2, value.Key); break;
-                    case DELIVERY_LAST_ATTEMPT_KEY: CurrentDelivery(deliveries, value.Key).LastAttemptAt = text2 == null ? (DateTime?)null : ParseTime(text2); break;
-                    case DELIVERY_OVERDUE_KEY: CurrentDelivery(deliveries, value.Key).IsOverdue = ParseBool(text2, value.Key); break;
-                    case DELIVERY_REASON_KEY: CurrentDelivery(deliveries, value.Key).Reason = text2; break;
+                    case DELIVERY_RECEIVED_KEY: CurrentDelivery(deliveries, value.Key).ReceivedAt = valueText == null ? (DateTimeOffset?)null : ParseTimeOffset(valueText); break;
+                    case DELIVERY_ENVIRONMENT_KEY: CurrentDelivery(deliveries, value.Key).Environment = ParseOptionalEnum<EetEnvironment>(valueText, value.Key); break;
+                    case DELIVERY_TEST_KEY: CurrentDelivery(deliveries, value.Key).IsTest = ParseBool(valueText, value.Key); break;
+                    case DELIVERY_VERIFICATION_KEY: CurrentDelivery(deliveries, value.Key).IsVerification = ParseBool(valueText, value.Key); break;
+                    case DELIVERY_WARNINGS_KEY: CurrentDelivery(deliveries, value.Key).Warnings = valueText; break;
+                    case DELIVERY_ERROR_CODE_KEY: CurrentDelivery(deliveries, value.Key).ErrorCode = valueText == null ? (int?)null : ParseInt(valueText, value.Key); break;
+                    case DELIVERY_TRANSACTION_ID_KEY: CurrentDelivery(deliveries, value.Key).TransactionId = valueText; break;
+                    case DELIVERY_DRAFT_ID_KEY: CurrentDelivery(deliveries, value.Key).DraftId = valueText; break;
+                    case DELIVERY_ATTEMPTS_KEY: CurrentDelivery(deliveries, value.Key).Attempts = valueText == null ? (int?)null : ParseInt(valueText, value.Key); break;
+                    case DELIVERY_LAST_ATTEMPT_KEY: CurrentDelivery(deliveries, value.Key).LastAttemptAt = valueText == null ? (DateTime?)null : ParseTime(valueText); break;
+                    case DELIVERY_OVERDUE_KEY: CurrentDelivery(deliveries, value.Key).IsOverdue = ParseBool(valueText, value.Key); break;
+                    case DELIVERY_REASON_KEY: CurrentDelivery(deliveries, value.Key).Reason = valueText; break;
                     default:
                         throw new FormatException("Neznámý klíč odpovědi " + value.Key + ".");
                 }

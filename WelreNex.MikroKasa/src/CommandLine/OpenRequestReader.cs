@@ -35,11 +35,11 @@ namespace WelreNex.MikroKasa.CommandLine
             bool requestsWindow = arguments.Mentions("okno");
             // /subjekt counts as a request on its own only when it is the sole mentioned name.
             // When /okno is present, /subjekt is read as an addition to it.
-            bool requestsQuery = !requestsWindow
+            bool requestsSubject = !requestsWindow
                                  && arguments.Mentions("subjekt")
                                  && arguments.MentionedNames.All(name => string.Equals(name, "subjekt", StringComparison.OrdinalIgnoreCase));
 
-            if (!requestsWindow && !requestsQuery) return null;
+            if (!requestsWindow && !requestsSubject) return null;
 
             // Parser errors are copied first, so they come before the errors found here.
             var errors = new List<string>(arguments.Errors);

@@ -134,8 +134,7 @@ namespace WelreNex.MikroKasa.CommandLine
       // Any non-null parameter value, even an empty one, hides the INI value for the same key.
       string Value(string parameter, string key)
       {
-        var value = arguments.GetValue(parameter);
-        return value ?? receipt?.GetValue(key);
+        return arguments.GetValue(parameter) ?? receipt?.GetValue(key);
       }
 
       // Error label: the parameter name when that parameter is present, otherwise the INI key,
@@ -289,7 +288,7 @@ namespace WelreNex.MikroKasa.CommandLine
       decimal? DecimalValue(string parameter, string key)
       {
         var text = Text(parameter, key);
-        return text == null ? (decimal?)null : ParseDecimal(text, source(parameter, key), errors);
+        return text == null ? null : ParseDecimal(text, source(parameter, key), errors);
       }
 
       return new EetRequest

@@ -116,7 +116,7 @@ namespace WelreNex.MikroKasa.CommandLine {
                                                  subjectId: subjectId,
                                                  revenueType: request.RevenueType ?? preferences?.RevenueType ?? RevenueType.Standard,
                                                  items: isValid ? items : new List<RevenueItem>(),
-                                                 eetEnabled: request.Mode != ReceiptRequestMode.Silent ? (bool?)null : eet.IsEnabled,
+                                                 eetEnabled: request.Mode != ReceiptRequestMode.Silent ? null : eet.IsEnabled,
                                                  eetInput: isValid ? eetInput : null,
                                                  receiptNumber: isValid ? receiptNumber : null,
                                                  issuedAt: eetMode ? eet.IssuedAt : null,

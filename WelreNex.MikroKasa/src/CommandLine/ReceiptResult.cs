@@ -90,12 +90,12 @@ namespace WelreNex.MikroKasa.CommandLine {
         /// chyby (5).", joined by line breaks.
         /// </summary>
         public string FormatErrors( int maxErrors = 15 ) {
-            List<string> s = Errors.Take( maxErrors ).Select( e => "• " + e ).ToList();
+            List<string> lines = Errors.Take( maxErrors ).Select( e => "• " + e ).ToList();
             if( Errors.Count > maxErrors ) {
-                s.Add( string.Format( "… a další chyby ({0}).", Errors.Count - maxErrors ) );
+                lines.Add( string.Format( "… a další chyby ({0}).", Errors.Count - maxErrors ) );
             }
 
-            return string.Join( Environment.NewLine, s );
+            return string.Join( Environment.NewLine, lines );
         }
 
         /// <summary>
