@@ -281,8 +281,7 @@ namespace WelreNex.MikroKasa.Eet
         {
             try
             {
-                IEetLogger logger = m_createLogger(logFilePath);
-                return logger ?? NullEetLogger.Instance;
+                return m_createLogger(logFilePath) ?? NullEetLogger.Instance;
             }
             catch (Exception)
             {

@@ -304,13 +304,13 @@ namespace WelreNex.MikroKasa.Services
                     DeliveryChannel channel;
                     // Records of a target with no registered channel are left untouched.
                     if (!m_channels.TryGetValue(group.Key, out channel)) continue;
-                    var group2 = group.ToList();
+                    var records = group.ToList();
                     // Records are saved only after the whole group was prepared. If one save
                     // throws, the records after it stay unsaved.
                     try
                     {
-                        channel.PrepareForUserSend(subject, group2);
-                        foreach (var record in group2) subject.Journal.UpdateDelivery(record);
+                        channel.PrepareForUserSend(subject, records);
+                        foreach (var record in records) subject.Journal.UpdateDelivery(record);
                     }
                     catch (Exception e)
                     {
@@ -325,10 +325,10 @@ namespace WelreNex.MikroKasa.Services
             var result = new List<UnsentDelivery>();
             foreach (var subject in GetSubjects())
             {
-                IList<DeliveryOverview> journal;
+                IList<DeliveryOverview> overviews;
                 try
                 {
-                    journal = subject.Journal.GetUnsentOverview();
+                    overviews = subject.Journal.GetUnsentOverview();
                 }
                 catch (Exception e)
                 {
@@ -337,7 +337,7 @@ namespace WelreNex.MikroKasa.Services
                 }
                 var overdueAges = GetOverdueAges(subject.PreferencesStore.Current);
                 var now = m_clock.Now;
-                foreach (var overview in journal)
+                foreach (var overview in overviews)
                 {
                     // Describe yields null when the channel is missing or throws, so one bad
                     // channel cannot break the list.

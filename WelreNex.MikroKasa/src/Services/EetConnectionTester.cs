@@ -67,7 +67,7 @@ namespace WelreNex.MikroKasa.Services
             EetSenderConfiguration configuration = new EetSenderConfiguration
             {
                 CertificateThumbprint = NullIfEmpty(preferences.EetCertificateThumbprint),
-                LogFilePath = string.IsNullOrEmpty(subjectDirectory) ? null : Path.Combine(subjectDirectory, "eet.log")
+                LogFilePath = string.IsNullOrEmpty(subjectDirectory) ? null : Path.Combine(subjectDirectory, EetFileLogger.FILE_NAME)
             };
             string environmentName = preferences.EetEnvironment == EetEnvironment.Playground
                 ? "Playground (testovací)"

@@ -48,7 +48,7 @@ namespace WelreNex.MikroKasa.Services
             // The cast holds because CreateEetConfiguration always returns an
             // EetSenderConfiguration.
             EetSenderConfiguration config = (EetSenderConfiguration)CreateEetConfiguration(subject.PreferencesStore.Current);
-            config.LogFilePath = Path.Combine(subject.Directory, "eet.log");
+            config.LogFilePath = Path.Combine(subject.Directory, EetFileLogger.FILE_NAME);
             config.CertificateNotFoundHint = m_certificateNotFoundHint;
             return config;
         }

@@ -3,7 +3,6 @@ using System.Linq;
 using WelreNex.MikroKasa.Contracts;
 using WelreNex.MikroKasa.Model;
 using WelreNex.MikroKasa.ViewModels;
-using WrkPrefs = WelreNex.MikroKasa.Model.Preferences;
 
 namespace WelreNex.MikroKasa.Services
 {
@@ -26,7 +25,7 @@ namespace WelreNex.MikroKasa.Services
       /// Throws when the stored key cannot be unprotected, so the user is asked to enter it again.
       /// A blank key becomes null.
       /// </summary>
-      private static SenderConfiguration CreatePrireTraConfiguration(WrkPrefs preferences)
+      private static SenderConfiguration CreatePrireTraConfiguration(Preferences preferences)
       {
          if (!SecretProtector.TryUnprotect(preferences.PrireTraApiKey, out string key))
             throw new InvalidOperationException(UNREADABLE_API_KEY_TEXT);
@@ -48,7 +47,7 @@ namespace WelreNex.MikroKasa.Services
          // PrireTraSenderConfiguration. The log goes into the subject's directory, so each subject
          // keeps its own log.
          var configuration = (PrireTraSenderConfiguration) CreatePrireTraConfiguration(subject.PreferencesStore.Current);
-         configuration.LogFilePath = System.IO.Path.Combine(subject.Directory, "priretra.log");
+         configuration.LogFilePath = System.IO.Path.Combine(subject.Directory, PrireTra.PrireTraFileLogger.FILE_NAME);
          return configuration;
       }
 
@@ -58,7 +57,7 @@ namespace WelreNex.MikroKasa.Services
       /// The overdue age is always at least one day, even for a zero or negative setting. For
       /// example, 0 gives 1 day and 7 gives 7 days. When prireTra is disabled the result is null.
       /// </summary>
-      public override TimeSpan? GetOverdueAge(WrkPrefs preferences)
+      public override TimeSpan? GetOverdueAge(Preferences preferences)
          => preferences.IsPrireTraEnabled
             ? TimeSpan.FromDays(Math.Max(1, preferences.PrireTraOverdueDays))
             : (TimeSpan?) null;

@@ -62,7 +62,7 @@ namespace WelreNex.MikroKasa.ViewModels
             {
                 return null;
             }
-            string note = dialogService.PromptDismissNote(GetDismissMessage(deliveries.Count, deliveries.Select(key => key.Target), skipped), 200);
+            string note = dialogService.PromptDismissNote(GetDismissMessage(deliveries.Count, deliveries.Select(key => key.Target), skipped), DeliveryService.MAX_DISMISS_NOTE_LENGTH);
             // A null note means the user cancelled, so nothing is written.
             if (note == null)
             {
