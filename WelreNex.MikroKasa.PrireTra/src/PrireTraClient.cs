@@ -121,8 +121,7 @@ namespace WelreNex.MikroKasa.PrireTra
                     {
                         // The status is set only after the body was read, so a broken answer
                         // counts as no answer.
-                        string text = await message.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-                        response.Body = text;
+                        response.Body = await message.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
                         response.StatusCode = (int)message.StatusCode;
                     }
                 }

@@ -48,7 +48,7 @@ namespace WelreNex.MikroKasa.PrireTra
         {
             return string.IsNullOrWhiteSpace(filePath)
                 ? NullPrireTraLogger.Instance
-                : (IPrireTraLogger)new PrireTraFileLogger(filePath);
+                : new PrireTraFileLogger(filePath);
         }
 
         public void Log(PrireTraLogLevel level, string message)
@@ -57,8 +57,7 @@ namespace WelreNex.MikroKasa.PrireTra
             {
                 // Line breaks in the message become spaces so each entry stays on one line.
                 string line = m_now().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + FormatLevel(level) + " " + (message ?? "").Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ') + Environment.NewLine;
-                object locker = s_locks.GetOrAdd(Path.GetFullPath(FilePath), _ => new object());
-                lock (locker)
+                lock (s_locks.GetOrAdd(Path.GetFullPath(FilePath), _ => new object()))
                 {
                     string dir = Path.GetDirectoryName(Path.GetFullPath(FilePath));
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);

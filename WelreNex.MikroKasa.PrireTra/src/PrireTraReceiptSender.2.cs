@@ -59,9 +59,9 @@ namespace WelreNex.MikroKasa.PrireTra
             }
             // Works on a copy, so the caller's stored data stays unchanged until it saves the
             // returned result.
-            var target = (delivery.Data as PrireTraDeliveryData)?.Copy() ?? new PrireTraDeliveryData();
+            var data = (delivery.Data as PrireTraDeliveryData)?.Copy() ?? new PrireTraDeliveryData();
             // The key is trimmed once here; every request in this call uses the trimmed value.
-            var context = new SendContext(receipt, target, settings.ApiKey.Trim(), CreateLoggerSafe(settings.LogFilePath), cancellationToken);
+            var context = new SendContext(receipt, data, settings.ApiKey.Trim(), CreateLoggerSafe(settings.LogFilePath), cancellationToken);
             try
             {
                 context.Client = m_createClient(settings);
@@ -72,58 +72,58 @@ namespace WelreNex.MikroKasa.PrireTra
                 // Neočekávanou chybu aspoň zapíšeme do logu (bez přístupového klíče).
                 string text = "Neočekávaná chyba při odesílání do prireTra: " + ex.Message;
                 Log(context, PrireTraLogLevel.Error, text);
-                target.ErrorText = text;
-                return SendResult.TemporaryError(text, target);
+                data.ErrorText = text;
+                return SendResult.TemporaryError(text, data);
             }
         }
 
         SendResult Send(SendContext context, PrireTraSenderConfiguration configuration)
         {
-            var target = context.Data;
+            var data = context.Data;
             // The loop repeats only after a 404 on completion; IsCreated limits it to one new
             // draft per call, so it cannot run forever.
             while (true)
             {
                 // A stored draft ID from an earlier call skips creation, so a resend completes the
                 // existing draft instead of creating a duplicate.
-                if (target.DraftId == null)
+                if (data.DraftId == null)
                 {
                     if (context.IsCreated)
                     {
                         // Polotovar založený v tomto volání už na serveru není; další pokus až při příštím odeslání.
-                        return SendResult.TemporaryError("Účetní polotovar nebyl na serveru prireTra nalezen ani po novém založení. Odešle se znovu později.", target);
+                        return SendResult.TemporaryError("Účetní polotovar nebyl na serveru prireTra nalezen ani po novém založení. Odešle se znovu později.", data);
                     }
-                    var earlier = Create(context, configuration);
+                    var createFailure = Create(context, configuration);
                     // A non-null result means creation failed and that result is final; null means
                     // DraftId is now set.
-                    if (earlier != null)
+                    if (createFailure != null)
                     {
-                        return earlier;
+                        return createFailure;
                     }
                 }
-                Guid draftId = target.DraftId.Value;
+                Guid draftId = data.DraftId.Value;
                 var response = Wait(context.Client.SetAsCompletedAsync(context.ApiKey, draftId, context.CancellationToken));
                 var attempt = CreateAttempt(PrireTraStep.Complete, draftId, response);
                 if (response.IsSuccess)
                 {
                     attempt.Result = PrireTraAttemptResult.Succeeded;
-                    ApplyAttempt(target, attempt);
-                    target.IsCompleted = true;
-                    target.CompletedAt = attempt.SentAt;
+                    ApplyAttempt(data, attempt);
+                    data.IsCompleted = true;
+                    data.CompletedAt = attempt.SentAt;
                     Log(context, PrireTraLogLevel.Information, String.Format("dokončení polotovaru {0} ({1}): HTTP {2} – odesláno", FormatId(draftId), DescribeRequest("POST", PrireTraClient.GetDraftPath(draftId) + "/set-as-completed"), response.StatusCode));
-                    return SendResult.Delivered(FormatId(draftId), target);
+                    return SendResult.Delivered(FormatId(draftId), data);
                 }
                 if (response.StatusCode == 404)
                 {
                     // Polotovar na serveru není – založí se znovu.
                     attempt.Result = PrireTraAttemptResult.NotFound;
                     attempt.ErrorText = "Účetní polotovar na serveru prireTra není (smazaný, nebo jiná firma) – založí se znovu.";
-                    ApplyAttempt(target, attempt);
+                    ApplyAttempt(data, attempt);
                     Log(context, PrireTraLogLevel.Warning, "dokončení polotovaru " + FormatId(draftId) + ": HTTP 404 – polotovar se založí znovu");
                     // Clearing the ID makes the next pass create the draft again.
-                    target.DraftId = null;
-                    target.IsCompleted = false;
-                    target.CompletedAt = null;
+                    data.DraftId = null;
+                    data.IsCompleted = false;
+                    data.CompletedAt = null;
                     continue;
                 }
                 return ConvertFailure(context, attempt, response, "dokončení polotovaru " + FormatId(draftId));
@@ -161,22 +161,22 @@ namespace WelreNex.MikroKasa.PrireTra
             // Marks that this call created the draft; both the 404 loop guard and the 401/403
             // branch depend on it.
             context.IsCreated = true;
-            Log(context, PrireTraLogLevel.Information, String.Format("založení polotovaru ({0}): HTTP {1}, Id {2}", DescribeRequest("POST", "api/v1/duel/accounting-drafts"), response.StatusCode, FormatId(id)));
+            Log(context, PrireTraLogLevel.Information, String.Format("založení polotovaru ({0}): HTTP {1}, Id {2}", DescribeRequest("POST", PrireTraClient.DRAFTS_PATH), response.StatusCode, FormatId(id)));
             return null;
         }
 
         SendResult ConvertFailure(SendContext context, PrireTraAttemptData attempt, PrireTraResponse response, string stepText)
         {
-            var target = context.Data;
+            var data = context.Data;
             // No status means the server was never reached, for example a network failure or
             // timeout, and is always retried.
             if (response.StatusCode == null)
             {
                 attempt.Result = PrireTraAttemptResult.NetworkFailure;
                 attempt.ErrorText = response.FailureText ?? "prireTra není dostupný.";
-                ApplyAttempt(target, attempt);
+                ApplyAttempt(data, attempt);
                 Log(context, PrireTraLogLevel.Warning, stepText + ": " + attempt.ErrorText);
-                return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", target);
+                return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", data);
             }
             int status = response.StatusCode.Value;
             string problemText = response.Problem == null ? null : response.Problem.Format();
@@ -191,8 +191,8 @@ namespace WelreNex.MikroKasa.PrireTra
                 {
                     attempt.Result = PrireTraAttemptResult.Unauthorized;
                     attempt.ErrorText = text;
-                    ApplyAttempt(target, attempt);
-                    return SendResult.ActionRequired(text, target);
+                    ApplyAttempt(data, attempt);
+                    return SendResult.ActionRequired(text, data);
                 }
                 return SendResult.ActionRequired(text);
             }
@@ -202,25 +202,25 @@ namespace WelreNex.MikroKasa.PrireTra
             {
                 attempt.Result = PrireTraAttemptResult.ServerError;
                 attempt.ErrorText = String.Format("prireTra je dočasně nedostupný (HTTP {0})", status) + (problemText == null ? "." : ": " + problemText);
-                ApplyAttempt(target, attempt);
+                ApplyAttempt(data, attempt);
                 Log(context, PrireTraLogLevel.Warning, stepText + ": " + attempt.ErrorText);
-                return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", target);
+                return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", data);
             }
             if (status >= 400)
             {
                 attempt.Result = PrireTraAttemptResult.Rejected;
                 attempt.ErrorText = String.Format("prireTra účtenku odmítl (HTTP {0})", status) + (problemText == null ? "." : ":" + Environment.NewLine + problemText);
-                ApplyAttempt(target, attempt);
+                ApplyAttempt(data, attempt);
                 Log(context, PrireTraLogLevel.Error, stepText + ": " + attempt.ErrorText);
-                return SendResult.PermanentError(attempt.ErrorText, target);
+                return SendResult.PermanentError(attempt.ErrorText, data);
             }
             // Reached only for statuses below 400 that are not 2xx, such as redirects, and those
             // are retried.
             attempt.Result = PrireTraAttemptResult.InvalidResponse;
             attempt.ErrorText = String.Format("Neočekávaná odpověď serveru prireTra (HTTP {0}).", status);
-            ApplyAttempt(target, attempt);
+            ApplyAttempt(data, attempt);
             Log(context, PrireTraLogLevel.Error, stepText + ": " + attempt.ErrorText);
-            return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", target);
+            return SendResult.TemporaryError(attempt.ErrorText + " Odešle se znovu později.", data);
         }
 
         PrireTraAttemptData CreateAttempt(PrireTraStep step, Guid? draftId, PrireTraResponse response)

@@ -124,7 +124,7 @@ namespace WelreNex.MikroKasa.Stubs
             {
                 int pageSize;
                 if (!int.TryParse(request.QueryString["pageSize"], out pageSize) || pageSize < 1) pageSize = 50;
-                JsonArray items = new JsonArray(m_drafts.Take(pageSize).Select(d => (JsonNode)d.DeepClone()).ToArray());
+                JsonArray items = new JsonArray(m_drafts.Take(pageSize).Select(d => d.DeepClone()).ToArray());
                 Write(context, 200, new JsonObject { ["items"] = items, ["totalCount"] = m_drafts.Count });
             }
             else if (parts.Length == 0 || parts.Length > 2 || (parts.Length == 2 && parts[1] != "set-as-completed"))
