@@ -172,7 +172,7 @@ namespace WelreNex.MikroKasa
                 try { FatalError.WriteOutput(Environment.GetCommandLineArgs().Skip(1), message); } catch (Exception) { }
             }
             try { MessageBox.Show(message, "Neočekávaná chyba", MessageBoxButton.OK, MessageBoxImage.Error); } catch (Exception) { }
-            Environment.Exit(s_completedExitCode ?? 3);
+            Environment.Exit(s_completedExitCode ?? ReceiptResult.EXIT_CODE_ISSUE_FAILED);
         }
 
         #endregion
@@ -296,7 +296,7 @@ namespace WelreNex.MikroKasa
                         m_singleInstance.Dispose();
                         if (detachedStart.TryStart(window, subjectId, out string? startError))
                         {
-                            m_exitCode = 0;
+                            m_exitCode = ReceiptResult.EXIT_CODE_SUCCESS;
                             Shutdown(m_exitCode);
                             return;
                         }
@@ -334,7 +334,7 @@ namespace WelreNex.MikroKasa
             // Explicit shutdown keeps the error dialog's closing from ending the program before
             // the exit code 2 is applied.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            m_exitCode = 2;
+            m_exitCode = ReceiptResult.EXIT_CODE_INVALID_INPUT;
             m_dialogService.ShowError("Požadavek z příkazové řádky nelze zpracovat:" + Environment.NewLine + Environment.NewLine +
                                       ReceiptResult.InvalidInput(errors).FormatErrors(15), "Příkazová řádka");
             // This keeps exit code 2 if an unhandled exception follows.
@@ -398,7 +398,7 @@ namespace WelreNex.MikroKasa
                 {
                     m_dialogService.ShowError("Program mikroKASA už běží, ale neodpovídá. Zkuste to znovu, případně běžící program ukončete.",
                                               "Příkazová řádka");
-                    m_exitCode = 3;
+                    m_exitCode = ReceiptResult.EXIT_CODE_ISSUE_FAILED;
                     Shutdown(m_exitCode);
                     return false;
                 }
@@ -440,7 +440,7 @@ namespace WelreNex.MikroKasa
             if (message.Type == InstanceMessageType.Open)
                 CompleteForwardedOpen(response);
             else if (readResult == null)
-                m_exitCode = 0;
+                m_exitCode = ReceiptResult.EXIT_CODE_SUCCESS;
             else if (response != null)
             {
                 ReceiptResult result;
@@ -461,7 +461,7 @@ namespace WelreNex.MikroKasa
 
         private void CompleteForwardedOpen(string? response)
         {
-            m_exitCode = 0;
+            m_exitCode = ReceiptResult.EXIT_CODE_SUCCESS;
             if (response == null)
                 return;
 
@@ -778,7 +778,7 @@ namespace WelreNex.MikroKasa
                 string? writeError = ReceiptResultWriter.WriteOutput(result, request);
                 if (writeError != null)
                 {
-                    m_exitCode = 3;
+                    m_exitCode = ReceiptResult.EXIT_CODE_ISSUE_FAILED;
                     m_dialogService.ShowError(writeError, "Příkazová řádka");
                 }
             }
@@ -794,7 +794,7 @@ namespace WelreNex.MikroKasa
                 return true;
 
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            m_exitCode = 3;
+            m_exitCode = ReceiptResult.EXIT_CODE_ISSUE_FAILED;
             ReceiptRequest? request = readResult?.Request;
             string? writeError = request?.OutputPath == null ? null : ReceiptResultWriter.WriteOutput(new ReceiptResult(ReceiptResultStatus.IssueFailed, new[] { error },
                                                                                                                         null, null, null, null, null, null, null, null,
