@@ -77,7 +77,7 @@ public partial class RevealPasswordBox : UserControl
         // Fires only when the box does not have focus and the click lands on its inner
         // TextBoxView. The click is swallowed and focus is set instead, so the focus handler
         // selects all rather than placing the caret.
-        if (!pbPassword.IsKeyboardFocusWithin && !(e.OriginalSource?.GetType().Name != "TextBoxView"))
+        if (!pbPassword.IsKeyboardFocusWithin && e.OriginalSource?.GetType().Name == "TextBoxView")
         {
             e.Handled = true;
             pbPassword.Focus();

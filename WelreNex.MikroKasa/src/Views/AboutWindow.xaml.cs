@@ -38,7 +38,7 @@ namespace WelreNex.MikroKasa.Views
             Process.Start(new ProcessStartInfo(@"https://www.vendor.example/mikrokasa") { UseShellExecute = true });
         }
 
-        private void RemoveAccess_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void RemoteAccess_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             Process.Start(new ProcessStartInfo(@"https://www.vendor.example/podpora/vzdalena-sprava") { UseShellExecute = true });
         }

@@ -30,7 +30,7 @@ namespace WelreNex.MikroKasa.Views
             // Enter moves to the next field; Shift+Enter inserts a line break within MaxLength.
             // The key is handled either way, so Enter never reaches the default OK button from the
             // note.
-            if (e.Key != Key.Return && e.Key != Key.Return) return;
+            if (e.Key != Key.Return) return;
 
             e.Handled = true;
             if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0)

@@ -112,7 +112,7 @@ namespace WelreNex.MikroKasa.Views
 
         void OnNotePreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key != Key.Return && e.Key != Key.Return) return;
+            if (e.Key != Key.Return) return;
 
             e.Handled = true;
             if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0)
