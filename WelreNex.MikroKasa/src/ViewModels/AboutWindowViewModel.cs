@@ -114,7 +114,7 @@ namespace WelreNex.MikroKasa.ViewModels
                 DataLocationKind.Journal,
                 "Seznam tržeb",
                 subjectName,
-                Path.Combine(subject.Directory, "uctenky.db"),
+                Path.Combine(subject.Directory, SubjectManager.JOURNAL_FILE_NAME),
                 portable ? 2 : 1, subject.Directory));
 
             string archiveDirectory = AppPaths.GetArchiveDirectory(

@@ -269,9 +269,8 @@ namespace WelreNex.MikroKasa.ViewModels
             get
             {
                 decimal? counted = CountedAmount;
-                decimal expected = ExpectedAmount;
                 // For example, counted 4 950 and expected 5 000 gives -50, a shortage.
-                return counted == null ? (decimal?)null : counted.Value - expected;
+                return counted == null ? (decimal?)null : counted.Value - ExpectedAmount;
             }
         }
 
@@ -575,15 +574,15 @@ namespace WelreNex.MikroKasa.ViewModels
         private string GetConfirmationMessage(CashClosingRequest request)
         {
             // This uses the request's amounts, so the dialog shows exactly what will be written.
-            decimal found = request.CountedAmount - ExpectedAmount;
+            decimal difference = request.CountedAmount - ExpectedAmount;
             List<string> lines = new List<string>
             {
                 "Provést uzávěrku " + NumberText + " za období " + PeriodText + "?",
                 string.Empty,
                 "Očekávaná hotovost: " + FormatAmount(ExpectedAmount),
                 "Spočítaná hotovost: " + FormatAmount(request.CountedAmount),
-                found == 0 ? "Hotovost souhlasí." :
-                    (found < 0 ? "Manko" : "Přebytek") + ": " + FormatAmount(found) + " – zapíše se jako korekce."
+                difference == 0 ? "Hotovost souhlasí." :
+                    (difference < 0 ? "Manko" : "Přebytek") + ": " + FormatAmount(difference) + " – zapíše se jako korekce."
             };
             if (request.TransferAmount > 0)
             {

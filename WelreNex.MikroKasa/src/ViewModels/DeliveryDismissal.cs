@@ -31,10 +31,10 @@ namespace WelreNex.MikroKasa.ViewModels
             // Null targets count as none. Targets are de-duplicated and sorted by value, so the
             // same set always gives the same text. For example, two receipts for one target name
             // it once.
-            List<string> endpointNames = (targets ?? Enumerable.Empty<DeliveryTarget>()).Distinct().OrderBy(target => target).Select(DeliveryService.GetTargetName).ToList();
+            List<string> targetNames = (targets ?? Enumerable.Empty<DeliveryTarget>()).Distinct().OrderBy(target => target).Select(DeliveryService.GetTargetName).ToList();
             // Without any target, the destination part is left out entirely.
-            string endpointsText = endpointNames.Count == 0 ? "" : " do " + string.Join(" a ", endpointNames);
-            string message = string.Format("Vybrané účtenky ({0}) program už nebude odesílat{1} a nebudou se počítat mezi neodeslané.", count, endpointsText)
+            string targetsText = targetNames.Count == 0 ? "" : " do " + string.Join(" a ", targetNames);
+            string message = string.Format("Vybrané účtenky ({0}) program už nebude odesílat{1} a nebudou se počítat mezi neodeslané.", count, targetsText)
                 + " V seznamu tržeb i v archivu zůstanou. Vyřazení lze vrátit v okně Tržby.";
             // Receipts that cannot be dismissed are mentioned only when there are some.
             if (skipped > 0)

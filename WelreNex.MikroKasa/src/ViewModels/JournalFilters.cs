@@ -165,7 +165,7 @@ namespace WelreNex.MikroKasa.ViewModels
                     ? null
                     : query.To.Value.TimeOfDay != TimeSpan.Zero
                         ? "před " + JournalFormat.FormatDateTime(query.To.Value)
-                        : query.To.Value.AddDays(-1).ToString("d. M. yyyy", AppCulture.Czech);
+                        : query.To.Value.AddDays(-1).ToString(JournalFormat.DATE, AppCulture.Czech);
                 // Reaching here means at least one bound is set. So when from is null, to is not
                 // null.
                 value = from != null && to != null ? from + " – " + to
@@ -200,7 +200,7 @@ namespace WelreNex.MikroKasa.ViewModels
         /// </summary>
         private static string FormatBoundary(DateTime value) =>
             value.TimeOfDay == TimeSpan.Zero
-                ? value.ToString("d. M. yyyy", AppCulture.Czech)
+                ? value.ToString(JournalFormat.DATE, AppCulture.Czech)
                 : JournalFormat.FormatDateTime(value);
 
         /// <summary>

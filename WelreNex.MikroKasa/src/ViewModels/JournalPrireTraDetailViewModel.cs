@@ -53,8 +53,7 @@ namespace WelreNex.MikroKasa.ViewModels
 
             // A null attempt list and null entries are both dropped, so HasAttempts is false
             // instead of throwing.
-            IEnumerable<PrireTraAttemptData> attempts = data.Attempts;
-            Attempts = (attempts ?? Enumerable.Empty<PrireTraAttemptData>())
+            Attempts = (data.Attempts ?? Enumerable.Empty<PrireTraAttemptData>())
                 .Where(a => a != null)
                 .Select(a => new PrireTraAttemptItemViewModel(a))
                 .ToList();

@@ -65,7 +65,7 @@ namespace WelreNex.MikroKasa.ViewModels
             var lines = new List<string>
             {
                 closing.IsReadOnly
-                    ? "UZÁVĚRKA POKLADNY " + closing.NumberText.ToUpperInvariant()
+                    ? CLOSING_TITLE + " " + closing.NumberText.ToUpperInvariant()
                     : CLOSING_PREVIEW_TITLE,
                 "Subjekt: " + closing.SubjectName,
                 "Období od: " + closing.PeriodFromText,
@@ -131,7 +131,7 @@ namespace WelreNex.MikroKasa.ViewModels
                     // The value text plus " ×" is padded to 18 and the count right-aligned to 5.
                     // Including the indent this takes 26 characters, leaving 14 for the amount.
                     string label = (row.ValueText.Replace('\u00A0', ' ') + " ×").PadRight(DENOMINATION_VALUE_WIDTH)
-                                    + " " + row.Count.GetValueOrDefault().ToString(AppCulture.Czech).PadLeft(5);
+                                    + " " + row.Count.GetValueOrDefault().ToString(AppCulture.Czech).PadLeft(DENOMINATION_COUNT_WIDTH - 1);
                     lines.Add(Row(INDENT + label, FormatAmount(row.Amount)));
                 }
 

@@ -124,7 +124,7 @@ namespace WelreNex.MikroKasa.ViewModels
         public string SubjectName { get; }
 
         /// <summary>
-        /// Plátce DPH (viz <see cref="JournalDetailViewModel.IsVatPayer"/>).
+        /// Plátce DPH (viz <see cref="Preferences.IsVatPayer"/>).
         /// </summary>
         public bool IsVatPayer { get; }
 
@@ -184,7 +184,7 @@ namespace WelreNex.MikroKasa.ViewModels
         public bool HasNoReceipts => !HasReceipts && !HasError;
 
         /// <summary>
-        /// Úhrady rozepsané podle pevného výběru typů platby; platby mimo tento výběr jsou na závěr podle <c>PaymentType</c>.
+        /// Úhrady rozepsané podle pevného výběru typů platby; platby mimo tento výběr jsou na závěr podle <c>PaymentMethod</c>.
         /// </summary>
         public IReadOnlyList<JournalSummaryPaymentRow> Payments { get; }
 
@@ -330,7 +330,7 @@ namespace WelreNex.MikroKasa.ViewModels
         }
 
         /// <summary>
-        /// Sestaví úhrady v pevném, zde předepsaném pořadí, za nimi typy, jaké deník obsahuje navíc, a to podle <c>PaymentType</c>.
+        /// Sestaví úhrady v pevném, zde předepsaném pořadí, za nimi typy, jaké deník obsahuje navíc, a to podle <c>PaymentMethod</c>.
         /// </summary>
         private static IReadOnlyList<JournalSummaryPaymentRow> CreatePaymentRows(
             IList<PaymentTotalData> payments)

@@ -61,8 +61,8 @@ namespace WelreNex.MikroKasa.ViewModels
             // An unreadable stored key leaves m_originalPrireTraApiKey null and the box empty. The
             // protected string is still kept in Preferences until a non-blank key is typed,
             // because the applied value starts as "" and clearing the box then changes nothing.
-            m_originalPrireTraApiKey = SecretProtector.TryUnprotect(Preferences.PrireTraApiKey, out string legacyKey)
-                ? legacyKey
+            m_originalPrireTraApiKey = SecretProtector.TryUnprotect(Preferences.PrireTraApiKey, out string originalKey)
+                ? originalKey
                 : null;
             m_prireTraApiKey = m_originalPrireTraApiKey ?? "";
             // This is seeded with the trimmed displayed key, so the first setter call is compared
@@ -818,9 +818,9 @@ namespace WelreNex.MikroKasa.ViewModels
             // anyway, and Ok returns true.
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Při kontrole nastavení aplikace byly nalezeny tyto chyby:");
-            foreach (string validError in validationErrors.Where(error => !string.IsNullOrEmpty(error)))
+            foreach (string message in validationErrors.Where(error => !string.IsNullOrEmpty(error)))
             {
-                sb.AppendLine(validError);
+                sb.AppendLine(message);
             }
             sb.AppendLine().AppendLine("Chcete pokračovat v ukládání nastavení (Ok), nebo se vrátit do nastavení (Storno)");
 

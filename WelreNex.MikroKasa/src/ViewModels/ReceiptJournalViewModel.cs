@@ -667,7 +667,7 @@ namespace WelreNex.MikroKasa.ViewModels
         /// </summary>
         private DateTime? GetOverdueBefore(SubjectContext subject, DeliveryTarget target)
         {
-            TimeSpan? age = subject == null ? (TimeSpan?) null
+            TimeSpan? age = subject == null ? null
                 : m_deliveryService.GetOverdueAge(subject, target);
             // With an overdue age of two days, submissions older than now minus 48 hours count as
             // overdue. Returns null when no subject is selected or no age is set for the target.

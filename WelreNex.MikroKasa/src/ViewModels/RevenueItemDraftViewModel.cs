@@ -320,7 +320,7 @@ namespace WelreNex.MikroKasa.ViewModels
 
             // A rate on a non-payer's draft is dropped from the item.
             return new RevenueItem(Name, Quantity.GetValueOrDefault(), UnitPrice.GetValueOrDefault(),
-                IsVatPayer ? VatRate : (VatRate?)null);
+                IsVatPayer ? VatRate : null);
         }
 
         private void OnQuantityErrorChanged()

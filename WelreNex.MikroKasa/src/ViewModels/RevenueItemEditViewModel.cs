@@ -221,7 +221,7 @@ namespace WelreNex.MikroKasa.ViewModels
                 try
                 {
                     itemsSuggestion.Load(AppPaths.ResolveDataFile(preferences.DbFileName, m_appContext.SubjectManager.ActiveContext.Directory),
-                        preferences.DbEncoding.ToEncoding(), (VatRateTable)null);
+                        preferences.DbEncoding.ToEncoding());
                 }
                 catch (FormatException ex)
                 {
