@@ -49,7 +49,7 @@ namespace WelreNex.MikroKasa.Eet
     public static IEetLogger Create( string filePath )
     {
       return string.IsNullOrWhiteSpace( filePath )
-               ? (IEetLogger)NullEetLogger.Instance
+               ? NullEetLogger.Instance
                : new EetFileLogger( filePath ) ;
     }
 

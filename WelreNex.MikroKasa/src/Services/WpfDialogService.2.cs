@@ -265,7 +265,7 @@ namespace WelreNex.MikroKasa.Services
                     GetOwnerHandle());
                 // Single selection gives at most one item; an empty result means the user
                 // cancelled.
-                return collection.Count == 0 ? null : collection.Cast<X509Certificate2>().First().Thumbprint;
+                return collection.Count == 0 ? null : collection[0].Thumbprint;
             }
             finally
             {
