@@ -67,14 +67,14 @@ namespace WelreNex.MikroKasa.CommandLine {
 					Eic = preferences.Eic,
 				};
 				TimeSpan? overdueAge = GetOverdueAge(subject);
-				// Only deliveries to the Ministry target are counted as unsent.
-				foreach (DeliveryOverview item in overview.Where(o => o.Delivery.Target == DeliveryTarget.Ministry)) {
+				// Only deliveries to the EET target are counted as unsent.
+				foreach (DeliveryOverview item in overview.Where(o => o.Delivery.Target == DeliveryTarget.Eet)) {
 					counts.Add(item.Delivery.Status, IsOverdue(item.Delivery, overdueAge, now), item.IssuedAt);
 				}
 				subjectCounts.Add(counts);
 			}
 			// A subject Id is returned only when exactly one subject was queried.
-			return new ReceiptResult(ReceiptResultStatus.PendingReport, null, JoinWarnings(warnings), subjects.Count == 1 ? subjects[0].Id : null, null, null, null, null, null, null, new UnsentSummary(subjectCounts), null);
+			return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), subjects.Count == 1 ? subjects[0].Id : null, null, null, null, null, null, null, new UnsentSummary(subjectCounts), null);
 		}
 
 		/// <summary>Najde účtenku podle identifikátoru (nejnovější verze) a vrátí stav jejího odeslání.</summary>
@@ -90,10 +90,10 @@ namespace WelreNex.MikroKasa.CommandLine {
 				}
 			}
 			if (matches.Count == 0) {
-				// When nothing is found and some journal failed, LocalError is returned instead of
+				// When nothing is found and some journal failed, IssueFailed is returned instead of
 				// NotFound, because the failed journal may hold the receipt.
 				return (warnings.Count > 0)
-					? new ReceiptResult(ReceiptResultStatus.LocalError, warnings, null, null, null, null, null, null, null, 0, null, null)
+					? new ReceiptResult(ReceiptResultStatus.IssueFailed, warnings, null, null, null, null, null, null, null, 0, null, null)
 					: new ReceiptResult(ReceiptResultStatus.NotFound, null, null, null, null, null, null, null, null, 0, null, null);
 			}
 			// The newest IssuedAt wins. OrderByDescending is stable, so on equal times the first
@@ -109,16 +109,16 @@ namespace WelreNex.MikroKasa.CommandLine {
 			try {
 				now = m_clock.Now;
 				// The overdue age is looked up per delivery target, unlike CountUnsent, which
-				// always uses Ministry.
+				// always uses EET.
 				deliveries = matchedSubject.Journal.GetDeliveries(matchedReceipt.Id).Select(record => ReceiptDeliveryResult.From(record, GetOverdueAge(matchedSubject, record.Target), now)).ToList();
 			} catch (Exception ex) {
 				warnings.Add("Stav odeslání účtenky nelze přečíst ze seznamu tržeb subjektu " + matchedSubject.Name + ": " + ex.Message);
 			}
-			return new ReceiptResult(ReceiptResultStatus.Success, null, JoinWarnings(warnings), matchedSubject.Id, matchedReceipt.Id, matchedReceipt.Number, matchedReceipt.IssuedAt, matchedReceipt.TotalAmount, deliveries, matches.Count, null, matchedReceipt.Payments?.FirstOrDefault()?.Method);
+			return new ReceiptResult(ReceiptResultStatus.Queried, null, JoinWarnings(warnings), matchedSubject.Id, matchedReceipt.Id, matchedReceipt.Number, matchedReceipt.IssuedAt, matchedReceipt.TotalAmount, deliveries, matches.Count, null, matchedReceipt.Payments?.FirstOrDefault()?.Method);
 		}
 
 		/// <summary>Doba režimu zpoždění subjektu (nebo null bez režimu nebo při chybném nastavení).</summary>
-		private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.Ministry) {
+		private TimeSpan? GetOverdueAge(SubjectContext subject, DeliveryTarget target = DeliveryTarget.Eet) {
 			try {
 				return m_deliveryService.GetOverdueAge(subject, target);
 			} catch (Exception) {

@@ -94,13 +94,13 @@ namespace WelreNex.MikroKasa.Services
         public static IssueResult Failed(string message) => new IssueResult(IssueStatus.Failed, null, message, null);
 
         /// <summary>
-        /// One shared instance; all its properties are read-only.
-        /// </summary>
-        public static readonly IssueResult Cancelled = new IssueResult(IssueStatus.Cancelled, null, null, null);
-
-        /// <summary>
         /// FromResult gives a task that is already complete.
         /// </summary>
         private static readonly System.Threading.Tasks.Task s_completed = System.Threading.Tasks.Task.FromResult(0);
+
+        /// <summary>
+        /// One shared instance; all its properties are read-only.
+        /// </summary>
+        public static readonly IssueResult Cancelled = new IssueResult(IssueStatus.Cancelled, null, null, null);
     }
 }
