@@ -9,7 +9,7 @@ namespace WelreNex.MikroKasa.Model
     /// </summary>
     public sealed class PreferencesPersistor : IPreferencesStore
     {
-        private const string FILE_NAME = "microKASA.preference";
+        private const string FILE_NAME = "mikroKASA.preference";
         private readonly AtomicXmlFile<Preferences> m_file;
         private readonly Action<string, string> m_showWarning;
         private readonly AppDataLocation m_pathLocation;
@@ -26,7 +26,7 @@ namespace WelreNex.MikroKasa.Model
         /// </para>
         /// </summary>
         /// <param name="filePath">Cesta k souboru s nastavením; výchozí je
-        /// <c>microKASA.preference</c> v adresáři dat aplikace.</param>
+        /// <c>mikroKASA.preference</c> v adresáři dat aplikace.</param>
         /// <param name="showWarning">Zobrazí varování uživateli. Pokud je
         /// <c>null</c>, varování se tiše ignoruje (nevzniká UI závislost
         /// perzistoru).</param>

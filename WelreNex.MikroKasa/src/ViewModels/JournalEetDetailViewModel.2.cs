@@ -28,9 +28,9 @@ namespace WelreNex.MikroKasa.ViewModels
             // Data of another type, or none, is treated as missing. An empty EetDeliveryData
             // stands in so that the field lists below can still be built.
             var data = delivery.Data as EetDeliveryData;
-            // Any status other than Pending counts as finished. Only then does the delivery's
+            // Any status other than Delivered counts as an error. Only then does the delivery's
             // LastError fill the Chyba field, and only when the data has no ErrorText.
-            var finished = delivery.Status != DeliveryStatus.Pending;
+            var hasError = delivery.Status != DeliveryStatus.Delivered;
             HasData = data != null;
 
             if (data == null)
@@ -74,7 +74,7 @@ namespace WelreNex.MikroKasa.ViewModels
                 new JournalDetailField("Test",
                     data.IsTest.HasValue ? DeliveryTexts.GetYesNoText(data.IsTest) : null),
                 new JournalDetailField("Kód chyby", data.ErrorCode?.ToString(CultureInfo.InvariantCulture)),
-                new JournalDetailField("Chyba", data.ErrorText ?? (finished ? delivery.LastError : null)),
+                new JournalDetailField("Chyba", data.ErrorText ?? (hasError ? delivery.LastError : null)),
                 new JournalDetailField("Transaction Id", data.GlobalTransactionId),
                 new JournalDetailField("Varování", FormatWarnings(data.Warnings)),
                 new JournalDetailField("Nepotvrzené varování", delivery.Warning)
