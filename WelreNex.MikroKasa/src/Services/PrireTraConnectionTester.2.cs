@@ -45,7 +45,7 @@ namespace WelreNex.MikroKasa.Services
         // shown there.
         PrireTraResponse response = await Task.Run(delegate
         {
-          return m_createClient().ListDraftsAsync(apiKey.Trim(), 1);
+          return m_createClient().ListDraftsAsync(apiKey.Trim(), 1, System.Threading.CancellationToken.None);
         }).ConfigureAwait(true);
         return Convert(response);
       }

@@ -85,7 +85,7 @@ namespace WelreNex.MikroKasa.ViewModels
         public static IReadOnlyList<JournalFilterOption<DeliveryFilter>> CreateDeliveryFilters()
         {
             return Enum.GetValues(typeof(DeliveryFilter)).Cast<DeliveryFilter>()
-                       .OrderBy(filter => filter == DeliveryFilter.Missing)
+                       .OrderBy(filter => filter == DeliveryFilter.Delivered)
                        .Select(filter => new JournalFilterOption<DeliveryFilter>(filter, DeliveryTexts.GetFilterText(filter)))
                        .ToList();
         }
@@ -187,7 +187,7 @@ namespace WelreNex.MikroKasa.ViewModels
 
         private static JournalDetailField DescribeDeliveryFilter(JournalQuery query)
         {
-            if (query.DeliveryFilter == DeliveryFilter.None)
+            if (query.DeliveryFilter == DeliveryFilter.All)
             {
                 return null;
             }

@@ -26,9 +26,9 @@ namespace WelreNex.MikroKasa.ViewModels
             // below show empty values and no exception is thrown.
             var data = delivery.Data as PrireTraDeliveryData
                 ?? new PrireTraDeliveryData();
-            // Only a delivery that has not completed may show the record's LastError in the error
+            // Only a delivery that is not delivered may show the record's LastError in the error
             // field.
-            var includesError = delivery.Status != DeliveryStatus.Completed;
+            var includesError = delivery.Status != DeliveryStatus.Delivered;
             var fields = new List<JournalDetailField>
             {
                 new JournalDetailField(
